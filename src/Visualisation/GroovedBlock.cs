@@ -1,0 +1,216 @@
+using BoxFish.Data;
+using QuikGraph;
+using Grasshopper.Kernel;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+using Rhino.Geometry;
+using static Rhino.DocObjects.PhysicallyBasedMaterial.TextureNames;
+using Rhino;
+using Rhino.Collections;
+using Grasshopper;
+using GH_IO.Types;
+using Rhino.DocObjects;
+
+
+
+namespace BoxFish.Visualisation
+{
+    public class GroovedBlock : GH_Component
+    {
+        public GroovedBlock() : base("GroovedBlock", "Grooves", "Detail your blocks out with grooves", "BoxFish", "Visualisation") { }
+
+        protected override void RegisterInputParams(GH_InputParamManager pManager)
+        {
+            pManager.AddBrepParameter("Wall Blocks", "WB", "Input wall blocks", GH_ParamAccess.tree);
+            pManager.AddBrepParameter("Corner Blocks", "CB ", "Input corner blocks", GH_ParamAccess.tree);
+        }
+
+        protected override void RegisterOutputParams(GH_OutputParamManager pManager)
+        {
+            pManager.AddBrepParameter("Grooved Blocks", "GB ", "Blocks with grooves ", GH_ParamAccess.tree);
+        }
+
+        protected override void SolveInstance(IGH_DataAccess DA)
+        {
+            GH_Structure<GH_Brep> blocks = new GH_Structure<GH_Brep>();
+            GH_Structure<GH_Brep> cornerBlocks = new GH_Structure<GH_Brep>();
+
+            if (!DA.GetDataTree(0, out blocks)) return;
+            if (!DA.GetDataTree(1, out cornerBlocks)) return;
+
+            if (blocks is null) return;
+
+            GH_Structure<GH_Curve> curveStructure = new GH_Structure<GH_Curve>();
+            GH_Structure<GH_Brep> groovedBrepsMiddle = new GH_Structure<GH_Brep>();
+            GH_Structure<GH_Brep> sortedbreps2 = new GH_Structure<GH_Brep>();
+
+
+            for (int i = 0; i < blocks.Branches.Count; i++)
+            {
+                List<GH_Brep> block = blocks.Branches[i]; // all the blocks
+                GH_Structure<GH_Brep> sortedbreps = new GH_Structure<GH_Brep>();
+
+                // identify the edges that you want to trim
+                // get a list of the edges
+                foreach (GH_Brep brep in block)
+                {
+                    Brep realbrep = brep.Value; // wall block's brep 
+                    for (int j = 0; j < realbrep.Faces.Count; j++)
+                    {
+                        //patches
+                        BrepFace realface = realbrep.Faces[j];
+                        Vector3d normalAtPoint = realface.NormalAt(0.5, 0.5);
+                        Point3d centerOfFace;
+                        BoundingBox boundingBox = realface.GetBoundingBox(false);
+                        centerOfFace = boundingBox.Center;
+
+                        // The two comparisons together hold only when Z is exactly zero, so only
+                        // faces whose normal at the parameter midpoint is exactly horizontal are
+                        // processed; a face tilted by any rounding amount is skipped.
+                        if (normalAtPoint.Z >= 0 && normalAtPoint.Z <= 0)
+                        {
+                            for (var k = 0; k < realface.Loops.Count; k++)
+                            {
+                                foreach (var trim in realface.Loops[k].Trims) // exterior
+                                {
+                                    BrepEdge edge = trim.Edge; // edges                                                          
+                                    // Only edges longer than 320 model units are kept; shorter
+                                    // edges add no grooves.
+                                    if (edge.GetLength() > 320) // more than one cell                          
+                                    {           
+                                        // What is stored is the whole brep that owns the edge, not
+                                        // the edge itself, so every later step works on all edges
+                                        // of that brep.
+                                        GH_Brep edgebrep = new GH_Brep(edge.Brep); // edge.Brep may not be Brep object that edge is being projected on
+                                        // Entries are keyed by face index and loop index, so
+                                        // qualifying edges from the same loop collect under one
+                                        // path.
+                                        sortedbreps.Append(edgebrep, new GH_Path(j, k)); // conserves the order of the block                     
+                                    }
+                                }
+                            }
+                        }
+
+                        // This runs once per face, while sortedbreps keeps growing across faces
+                        // and blocks of the branch, so paths filled by earlier faces are processed
+                        // again and their grooves are appended again.
+                        foreach (GH_Path path in sortedbreps.Paths)
+                        {
+                            List<GH_Brep> breps = sortedbreps.get_DataList(path);
+                            if (breps.Count > 0)
+                            {
+                                // For each stored brep, the highest edge midpoint Z is taken; maxZ
+                                // is the largest of those values over the path.
+                                double maxZ = breps.Max(edge => edge.Value.Edges.Select(e => e.ToNurbsCurve())
+                                      .Max(c => c.PointAtNormalizedLength(0.5).Z));
+
+                                // Exact equality with maxZ keeps only the breps that reach the top
+                                // value; since each entry is the owning brep, equal copies all
+                                // pass.
+                                foreach (GH_Brep edge in breps.Where(edge => edge.Value.Edges.Select(e => e.ToNurbsCurve()).Max(c => c.PointAtNormalizedLength(0.5).Z) == maxZ))
+                                {
+                                   
+                                    if (edge.Value != null)
+                                    {
+                                        foreach (BrepEdge e in edge.Value.Edges)
+                                        {
+                                            Curve offset1 = e.DuplicateCurve();
+                                            // The two copies sit 60 and 120 units below the edge,
+                                            // so each strip is 60 units tall; for an edge at Z
+                                            // 3000 they lie at 2940 and 2880.
+                                            offset1.Translate(Vector3d.ZAxis * -60);
+
+                                            Curve offset2 = e.DuplicateCurve();
+                                            offset2.Translate(Vector3d.ZAxis * -120);
+
+
+                                            curveStructure.Append(new GH_Curve(offset1), path); // can also get the two original curves 
+                                            curveStructure.Append(new GH_Curve(offset2), path); // can also get the two original curves 
+
+                                            Point3d a = offset1.PointAtStart;
+                                            Point3d b = offset1.PointAtEnd;
+                                            Point3d c = offset2.PointAtStart;
+                                            Point3d d = offset2.PointAtEnd;
+
+                                            // Corners go a, b, d, c so the outline runs along one
+                                            // offset and back along the other instead of crossing
+                                            // itself.
+                                            Polyline pline = new Polyline();
+                                            pline.Add(a);
+                                            pline.Add(b);
+                                            pline.Add(d);
+                                            pline.Add(c);
+
+                                            // CreateFromCornerPoints can return null, for example
+                                            // when the points are degenerate; both later branches
+                                            // check for that.
+                                            Brep bbb = Brep.CreateFromCornerPoints(pline[0], pline[1], pline[2], pline[3], Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                                            Brep bb = bbb?.DuplicateBrep();
+                                            // The second strip is the first moved down another 120
+                                            // units, so it spans Z 2760 to 2820 in the example
+                                            // above.
+                                            bb?.Translate(Vector3d.ZAxis * -120);
+
+
+                                            if (bbb is not null)
+                                            {
+                                                // The extrusion path is 30 units along the face
+                                                // normal from the face's bounding-box centre, so
+                                                // grooves stand 30 units out from the face.
+                                                LineCurve line = new LineCurve(centerOfFace, centerOfFace + normalAtPoint * 30);
+                                                bbb = bbb.Faces[0].CreateExtrusion(line, true);
+                                                groovedBrepsMiddle.Append(new GH_Brep(bbb), path);
+                                            }
+
+
+                                            if (bb is not null)
+                                            {
+                                                LineCurve line = new LineCurve(centerOfFace, centerOfFace + normalAtPoint * 30);
+                                                bb = bb.Faces[0].CreateExtrusion(line, true);
+
+                                                groovedBrepsMiddle.Append(new GH_Brep(bb), path);
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+
+                    // groovedBrepsMiddle is never cleared, so on each block everything gathered so
+                    // far is appended to the output again.
+                    foreach (GH_Path path in groovedBrepsMiddle.Paths)
+                    {
+                        List<GH_Brep> breps = groovedBrepsMiddle.get_DataList(path); // get EVERY brep
+                        sortedbreps2.AppendRange(breps, path);
+                    }
+
+
+                }
+
+
+            }
+
+            // Output paths come from face and loop indices, not from the input branch index, so
+            // results from different branches and blocks can share a path.
+            DA.SetDataTree(0, sortedbreps2);
+        }
+
+        protected override System.Drawing.Bitmap Icon
+        {
+            get
+            {
+                return Properties.Resources.Grooves;
+            }
+
+        }
+        public override Guid ComponentGuid
+        {
+            get { return new Guid("340A7559-404C-464B-BF56-86AA0D266419"); }
+        }
+    }
+}
