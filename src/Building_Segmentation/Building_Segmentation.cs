@@ -6,7 +6,6 @@ using BoxFish.Properties;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
-using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.Display;
@@ -397,17 +396,17 @@ namespace BoxFish.Building_Segmentation
             var sortedStructure = new GH_Structure<GH_Point>();
 
             // Find the halfway point in the data
-            int halfwayPoint = wallPointsStructure.DataCount / 2;
+            int halfwayPoint = cleanWallPointsStructure.DataCount / 2;
 
             // Define a counter to track the number of GH_Points processed
             int counter = 0;
 
             // Loop over each path and each GH_Point in the structure
-            foreach (var path in wallPointsStructure.Paths)
+            foreach (var path in cleanWallPointsStructure.Paths)
             {
                 // Paths are walked in the structure's stored order, so the split follows the face
                 // index order set by the sort above.
-                foreach (GH_Point point in wallPointsStructure.get_Branch(path))
+                foreach (GH_Point point in cleanWallPointsStructure.get_Branch(path))
                 {
                     // Determine the path based on the position of the counter relative to the halfway point
                     GH_Path newPath;

@@ -7,7 +7,6 @@ using System.Linq;
 using Grasshopper;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
-using Rhino.Collections;
 
 namespace BoxFish.Visualisation
 {

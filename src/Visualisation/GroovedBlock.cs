@@ -1,4 +1,3 @@
-using BoxFish.Data;
 using QuikGraph;
 using Grasshopper.Kernel;
 using System;
@@ -8,12 +7,8 @@ using System.Linq.Expressions;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
-using static Rhino.DocObjects.PhysicallyBasedMaterial.TextureNames;
 using Rhino;
-using Rhino.Collections;
 using Grasshopper;
-using GH_IO.Types;
-using Rhino.DocObjects;
 
 
 
