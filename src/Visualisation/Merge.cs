@@ -30,7 +30,7 @@ namespace BoxFish.Visualisation
         private readonly List<DisplayMaterial> _materials = new List<DisplayMaterial>();
 
         public Merge()
-          : base("MergeBlocks", "Merge", "Merge the wall, corner and slab blocks into one and visualise them", "BoxFIsh", "Visualisation")
+          : base("MergeBlocks", "Merge", "Merge the wall, corner and slab blocks into one and visualise them", "BoxFish", "Visualisation")
         {
         }
 

@@ -22,6 +22,7 @@ namespace BoxFish.Tests
                 .Select(t => (GH_Component)Activator.CreateInstance(t)).ToList();
             Assert.Equal(8, components.Count);
             Assert.All(components, c => Assert.Equal(24, c.Icon_24x24.Width));
+            Assert.All(components, c => Assert.Equal("BoxFish", c.Category));
         }
     }
 }
