@@ -39,7 +39,6 @@ namespace Grasshopper.Kernel.Data
     {
         IList<GH_Path> Paths { get; }
         int DataCount { get; }
-        IEnumerable<IGH_Goo> AllGoo { get; }
     }
 
     /// <summary>A tree of branches kept in path order.</summary>
@@ -51,7 +50,6 @@ namespace Grasshopper.Kernel.Data
         public IList<List<T>> Branches => branches.Values;
         public int PathCount => branches.Count;
         public int DataCount => branches.Values.Sum(b => b.Count);
-        IEnumerable<IGH_Goo> IGH_Structure.AllGoo => FlattenData().Cast<IGH_Goo>();
 
         public List<T> get_Branch(int index) => branches.Values[index];
         public List<T> get_Branch(GH_Path path) => branches.TryGetValue(path, out var branch) ? branch : null;
@@ -94,8 +92,6 @@ namespace Grasshopper
 
         public int BranchCount => branches.Count;
         public IList<List<T>> Branches => branches.Values;
-        public IList<GH_Path> Paths => branches.Keys;
-
         public void Add(T data, GH_Path path)
         {
             if (!branches.TryGetValue(path, out var branch)) branches.Add(path, branch = new List<T>());

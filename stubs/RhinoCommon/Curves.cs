@@ -221,7 +221,6 @@ namespace Rhino.Geometry
     public class LineCurve : Curve
     {
         public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }) { }
-        public LineCurve(Line line) : this(line.From, line.To) { }
     }
 
     public class Extrusion
@@ -242,7 +241,6 @@ namespace Rhino.Geometry
     public class AreaMassProperties
     {
         public Point3d Centroid { get; private set; }
-        public double Area { get; private set; }
 
         /// <summary>The centroid of the area that a closed flat curve encloses; null for none.</summary>
         public static AreaMassProperties Compute(Curve closedPlanarCurve)
@@ -259,15 +257,12 @@ namespace Rhino.Geometry
                 area += a;
                 sum += ((loop[i] - loop[0]) + (loop[i + 1] - loop[0])) * (a / 3);
             }
-            return new AreaMassProperties { Area = area, Centroid = loop[0] + sum / area };
+            return new AreaMassProperties { Centroid = loop[0] + sum / area };
         }
 
         /// <summary>The centre of the rectangle that the surface spans.</summary>
-        public static AreaMassProperties Compute(Surface surface) => new AreaMassProperties
-        {
-            Area = surface.Domain(0).Length * surface.Domain(1).Length,
-            Centroid = surface.PointAt(surface.Domain(0).Mid, surface.Domain(1).Mid)
-        };
+        public static AreaMassProperties Compute(Surface surface) =>
+            new AreaMassProperties { Centroid = surface.PointAt(surface.Domain(0).Mid, surface.Domain(1).Mid) };
     }
 
     public class VolumeMassProperties

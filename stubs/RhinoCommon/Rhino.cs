@@ -25,7 +25,6 @@ namespace Rhino
         public const double UnsetValue = -1.23432101234321e+308;
         public const double ZeroTolerance = 2.3283064365386963e-10;
         public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
-        public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
     }
 }
 

@@ -46,7 +46,6 @@ namespace Rhino.Geometry
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
-        public static Vector3d Zero => new Vector3d(0, 0, 0);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
 
@@ -123,7 +122,6 @@ namespace Rhino.Geometry
         }
 
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public Vector3d Normal => ZAxis;
         public double OriginZ { get => Origin.Z; set => Origin.Z = value; }
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
         public Point3d ClosestPoint(Point3d p) => p - ZAxis * ((p - Origin) * ZAxis);
@@ -156,7 +154,6 @@ namespace Rhino.Geometry
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
         public int SegmentCount => Math.Max(0, Count - 1);
         public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
-        public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
         public double Length => Enumerable.Range(0, SegmentCount).Sum(i => SegmentAt(i).Length);
         public void Transform(Transform xform) { for (int i = 0; i < Count; i++) this[i] = xform * this[i]; }
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(this);
