@@ -342,10 +342,13 @@ namespace Rhino.Geometry
             z0 = box.Min.Z; z1 = box.Max.Z;
             double bottom = z0;
             outline = brep.loops.FirstOrDefault(l => l.All(p => Math.Abs(p.Z - bottom) <= Tolerance) && UnitNormal(l).Z < 0);
-            if (outline == null || brep.loops.Any(l => UnitNormal(l).Z != 0 && Math.Abs(UnitNormal(l).Z) != 1)) return false;
+            if (outline == null || !LevelOrUpright(brep)) return false;
             outline = Enumerable.Reverse(outline).ToList();
             return true;
         }
+
+        /// <summary>True where every face is level or upright.</summary>
+        private static bool LevelOrUpright(Brep brep) => brep.loops.Select(l => UnitNormal(l).Z).All(z => z == 0 || Math.Abs(z) == 1);
 
         /// <summary>Splits a prism standing on a level face by an upright cutter: the pieces inside the
         /// cutter's footprint come first, then those outside, each a closed prism over its height.</summary>
@@ -353,7 +356,7 @@ namespace Rhino.Geometry
         {
             if (firstBrep == null || secondBrep == null || !IsLevelPrism(firstBrep, out var outline, out double z0, out double z1)) return new Brep[0];
             var cutBox = secondBrep.GetBoundingBox(true);
-            if (secondBrep.loops.Any(l => UnitNormal(l).Z != 0 && Math.Abs(UnitNormal(l).Z) != 1) || cutBox.Max.Z <= z0 || cutBox.Min.Z >= z1) return new Brep[0];
+            if (!LevelOrUpright(secondBrep) || cutBox.Max.Z <= z0 || cutBox.Min.Z >= z1) return new Brep[0];
             var floor = new List<Curve>();
             foreach (var loop in secondBrep.loops.Where(l => UnitNormal(l).Z == 0))
             {
