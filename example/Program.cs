@@ -91,6 +91,7 @@ static class Program
         Console.WriteLine("\nMergeBlocks preview:");
         foreach (var group in display.Calls.GroupBy(c => (c.Kind, c.Colour.R, c.Colour.G, c.Colour.B)))
             Console.WriteLine($"  {group.Key.Kind} in RGB({group.Key.R},{group.Key.G},{group.Key.B}): {group.Count()} breps");
+        Console.WriteLine($"  clipping box {components["MergeBlocks"].ClippingBox}");
         return 0;
     }
 

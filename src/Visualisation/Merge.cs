@@ -563,6 +563,7 @@ namespace BoxFish.Visualisation
                     Color colorB = previewMaterial[breponBranch % previewMaterial.Count];
 
                     _breps.Add(conBrep);
+                    _box.Union(conBrep.GetBoundingBox(false));
                     _materials.Add(new DisplayMaterial(colorB));
 
                 }

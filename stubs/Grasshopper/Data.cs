@@ -1,5 +1,5 @@
 // Stand-in for Grasshopper, not the real program: data trees, paths and the goo types that BoxFish
-// calls, written from its calls. See README.md and ../shared/STANDIN.md.
+// calls, written from its calls. See README.md.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

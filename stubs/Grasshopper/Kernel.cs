@@ -1,6 +1,6 @@
 // Stand-in for Grasshopper, not the real program: the plug-in's view of the host (library info,
 // loading priority, the component server, components and their solution, the preview arguments),
-// written from what BoxFish and its host example call. See README.md and ../shared/STANDIN.md.
+// written from what BoxFish and its host example call. See README.md.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,6 +1,6 @@
 // Stand-in for Rhino (RhinoCommon), not the real library: a Brep here is a list of flat faces,
 // each with one outer loop ordered counter-clockwise seen from outside, and only the kernel calls
-// that BoxFish makes. See README.md and ../shared/STANDIN.md.
+// that BoxFish makes. See README.md.
 using System;
 using System.Collections.Generic;
 using System.Linq;

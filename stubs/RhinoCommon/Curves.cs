@@ -1,6 +1,6 @@
 // Stand-in for Rhino (RhinoCommon), not the real library: curves, extrusions and mass properties
 // as BoxFish calls them. Every curve is a polyline that holds its vertices in order; a closed one
-// repeats its first vertex at the end. See README.md and ../shared/STANDIN.md.
+// repeats its first vertex at the end. See README.md.
 using System;
 using System.Collections.Generic;
 using System.Linq;

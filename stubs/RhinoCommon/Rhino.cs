@@ -1,5 +1,5 @@
 // Stand-in for Rhino (RhinoCommon), not the real program: the document, the command line, the
-// maths helpers and the display that BoxFish calls. See README.md and ../shared/STANDIN.md.
+// maths helpers and the display that BoxFish calls. See README.md.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

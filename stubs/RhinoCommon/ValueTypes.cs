@@ -1,5 +1,5 @@
 // Stand-in for Rhino (RhinoCommon), not the real library: the value types of Rhino.Geometry that
-// BoxFish calls, written from its calls. See README.md and ../shared/STANDIN.md.
+// BoxFish calls, written from its calls. See README.md.
 using System;
 using System.Collections.Generic;
 using System.Linq;

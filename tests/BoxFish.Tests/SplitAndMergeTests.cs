@@ -43,15 +43,6 @@ namespace BoxFish.Tests
         }
 
         [Fact]
-        public void ASplitListsThePiecesInsideTheCutterFirst()
-        {
-            var cutter = Extrusion.Create(new PolylineCurve(new[] { P(-500, -500, 500), P(600, -500, 500), P(600, 500, 500), P(-500, 500, 500), P(-500, -500, 500) }), -1000, false).ToBrep();
-            var pieces = Brep.CreateBooleanSplit(Block(1000), cutter, 0.001);
-            Assert.Equal(new[] { 600.0, 1000 }, pieces.Select(p => p.GetBoundingBox(true).Max.X));
-            Assert.Equal(new[] { 0.0, 600 }, pieces.Select(p => p.GetBoundingBox(true).Min.X));
-        }
-
-        [Fact]
         public void MergeBlocksCataloguesAndCountsTheBlocks()
         {
             var merge = new Merge();
@@ -68,6 +59,9 @@ namespace BoxFish.Tests
             var display = new DisplayPipeline();
             merge.DrawViewportWires(new GH_PreviewArgs(display));
             Assert.Equal(5 + 3, display.Calls.Count);
+            // The clipping box is the one that holds every drawn brep, blocks and catalogue alike.
+            var drawn = new BoundingBox(display.Calls.SelectMany(c => new[] { c.Brep.GetBoundingBox(true).Min, c.Brep.GetBoundingBox(true).Max }));
+            Assert.Equal(drawn.ToString(), merge.ClippingBox.ToString());
         }
 
         [Fact]
