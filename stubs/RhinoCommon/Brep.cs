@@ -247,10 +247,14 @@ namespace Rhino.Geometry
                 var d = loop.Select(p => { double s = (p - sectionPlane.Origin) * n; return Math.Abs(s) <= Tolerance ? 0 : s; }).ToList();
                 if (d.All(s => s == 0)) continue;
                 int m = loop.Count;
+                Vector3d along = Vector3d.CrossProduct(UnitNormal(loop), n);
                 if (d.All(s => s >= 0) || d.All(s => s <= 0))
                 {
                     for (int i = 0; i < m; i++)
-                        if (d[i] == 0 && d[(i + 1) % m] == 0) segments.Add(new LineCurve(loop[i], loop[(i + 1) % m]));
+                    {
+                        Point3d a = loop[i], b = loop[(i + 1) % m];
+                        if (d[i] == 0 && d[(i + 1) % m] == 0) segments.Add((b - a) * along >= 0 ? new LineCurve(a, b) : new LineCurve(b, a));
+                    }
                     continue;
                 }
                 var hits = new List<Point3d>();
@@ -261,7 +265,6 @@ namespace Rhino.Geometry
                     if (da == 0) hits.Add(a);
                     if (da * db < 0) hits.Add(a + (b - a) * (da / (da - db)));
                 }
-                Vector3d along = Vector3d.CrossProduct(UnitNormal(loop), n);
                 hits = hits.OrderBy(p => (p - sectionPlane.Origin) * along).ToList();
                 for (int i = 0; i + 1 < hits.Count; i += 2)
                     if (hits[i].DistanceTo(hits[i + 1]) > Tolerance) segments.Add(new LineCurve(hits[i], hits[i + 1]));

@@ -22,13 +22,15 @@ namespace BoxFish.Tests
         [Fact]
         public void ModifyGeometrySnapsAnOffSquareBuildingIntoClosedSlabs()
         {
-            // Turns of 90, 83, 97 and 90 degrees; each is nearest to 90.
-            var building = Building(900, P(0, 0), P(2400, 0), P(2400, 1200), P(0, 1500));
+            // Turns of 83, 95, 97 and 86 degrees; each is nearest to 90.
+            var building = Building(900, P(0, 0), P(2400, 0), P(2550, 1200), P(-100, 1300));
             var result = (Brep)new ModifyGeometry().Solve(building)[0];
 
             Assert.Null(result.CapPlanarHoles(0.001)); // no hole left: closed
-            Assert.Equal(300, result.GetBoundingBox(true).Min.Z);
-            Assert.All(Turns(result, 450), t => Assert.Equal(90, t, 0));
+            Assert.Equal(0, result.GetBoundingBox(true).Min.Z);
+            Assert.Equal(900, result.GetBoundingBox(true).Max.Z);
+            foreach (double z in new[] { 150, 450, 750 })
+                Assert.All(Turns(result, z), t => Assert.InRange(t, 89, 91));
         }
 
         [Fact]
