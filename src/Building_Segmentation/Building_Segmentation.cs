@@ -297,16 +297,14 @@ namespace BoxFish.Building_Segmentation
             for (int i = 0; i < filteredLinepoints.Count; i++)
             {
                 var gh_point = new GH_Point(filteredLinepoints[i]);
-                // Each slab point gets its own branch index, so de-duplication later only compares
-                // points that share a branch.
-                var path = new GH_Path(i);
+                var path = new GH_Path(0);
                 slabPointsStructure.Append(gh_point, path);
             }
 
             for (int i = 0; i < lineEndPoints.Count; i++)
             {
                 var gh_point = new GH_Point(lineEndPoints[i]);
-                var path = new GH_Path(i);
+                var path = new GH_Path(0);
                 columnPointsStructure.Append(gh_point, path);
             }
 

@@ -117,8 +117,9 @@ namespace Rhino.Geometry
 
         public Plane(Point3d origin, Vector3d xAxis, Vector3d yAxis)
         {
-            Origin = origin; XAxis = xAxis; YAxis = yAxis;
-            ZAxis = Vector3d.CrossProduct(xAxis, yAxis);
+            Origin = origin; XAxis = xAxis; XAxis.Unitize();
+            YAxis = yAxis - XAxis * (yAxis * XAxis); YAxis.Unitize();
+            ZAxis = Vector3d.CrossProduct(XAxis, YAxis);
         }
 
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);

@@ -21,18 +21,17 @@ namespace BoxFish.Tests
             var outputs = new CornerBlock().Solve(segment[0], segment[1], segment[2]);
             var corners = (GH_Structure<GH_Point>)outputs[0];
 
-            // Only the inner corner (1200,1200) of each floor has wall points 300 away; it is listed
-            // twice, as the end of one segment and the start of the next.
-            Assert.Equal(4, corners.PathCount);
+            // Only the inner corner (1200,1200) of each floor has wall points 300 away: one corner a floor.
+            Assert.Equal(2, corners.PathCount);
             Assert.All(corners.Branches, b => Assert.Equal(9, b.Count));
-            Assert.Equal(new[] { 0.0, 0, 900, 900 }, corners.Branches.Select(b => b[0].Value.Z));
+            Assert.Equal(new[] { 0.0, 900 }, corners.Branches.Select(b => b[0].Value.Z));
             Assert.All(corners.Branches, b => Assert.Equal(1200, b[0].Value.X));
             Assert.All(corners.Branches, b => Assert.Equal(1200, b[0].Value.Y));
 
             // The block bends at the corner: a band 300 wide over the legs from the last point and the
             // second to last, each lengthened by 150, and 300 high, centred on the floor.
             var blocks = Breps(outputs[1]);
-            Assert.Equal(4, blocks.Count);
+            Assert.Equal(2, blocks.Count);
             var branch = corners.Branches[0];
             double legs = branch[8].Value.DistanceTo(branch[0].Value) + branch[7].Value.DistanceTo(branch[0].Value) + 300;
             Assert.All(blocks, b => Assert.Equal(8, b.Faces.Count));

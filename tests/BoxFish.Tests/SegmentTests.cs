@@ -63,11 +63,12 @@ namespace BoxFish.Tests
             Assert.All(wall.get_Branch(new GH_Path(0)), p => Assert.Equal(0, p.Value.Z));
             Assert.All(wall.get_Branch(new GH_Path(1)), p => Assert.Equal(900, p.Value.Z));
             // Four contours (0, 300, 600, 900) of six segments: 8+4+4+4+4+8 samples, less each segment's start.
-            Assert.Equal(104, slab.PathCount);
+            Assert.Equal(1, slab.PathCount);
             Assert.Equal(104, slab.DataCount);
             Assert.DoesNotContain(slab.FlattenData(), p => p.Value == P(2400, 0));
-            // Both ends of every segment, one branch each.
-            Assert.Equal(48, column.DataCount);
+            // The six corners of each contour, each once though it ends one segment and starts the next.
+            Assert.Equal(1, column.PathCount);
+            Assert.Equal(24, column.DataCount);
             // Only the contours at 0 and 900 lie 0..250 below a level face.
             Assert.Equal(new[] { 0.0, 900.0 }, outlines.FlattenData().Select(c => c.Value.PointAtStart.Z));
             Assert.All(outlines.FlattenData(), c => Assert.Equal(9600, c.Value.GetLength(), 6));
