@@ -258,7 +258,7 @@ namespace BoxFish.CreateBlock
                 int remainder = totalPointsInColumn % totalBlockSize;
 
                 // Adjust block sizes dynamically to avoid single-point blocks
-                if (remainder == 1 && numFullBlocks > 1)
+                if (remainder == 1 && numFullBlocks > 0)
                 {
                     numFullBlocks -= 1;  // Reduce one block to include the remainder
                     remainder += totalBlockSize; // Add the full block size to remainder

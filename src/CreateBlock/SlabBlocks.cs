@@ -717,7 +717,7 @@ namespace BoxFish.CreateBlock
 
                         if (closestCurve != null)
                         {
-                            Curve curveValue = closestCurve.Value;
+                            Curve curveValue = closestCurve.Value.DuplicateCurve();
 
                             // Create and apply translation
                             Vector3d translationDirection = new Vector3d(0, 0, 600);
@@ -843,9 +843,9 @@ namespace BoxFish.CreateBlock
 
                 foreach (var path in breps4.Paths)
                 {
-                    // HorizontalSet still holds the slab blocks from above, so breps6 groups those
-                    // together with the kept edge pieces. Its groups are again numbered from low
-                    // to high.
+                    // HorizontalSet keeps the slab blocks from above, so each group of breps6 holds
+                    // one height's blocks and kept edge pieces, and a height with no edge piece still
+                    // gets a group. Its groups are again numbered from low to high.
                     HorizontalSet.AddRange(breps4.get_Branch(path).Cast<GH_Brep>());
                 }
                 HorizontalSet.Sort((a, b) =>
@@ -900,7 +900,7 @@ namespace BoxFish.CreateBlock
                     // numbered from the lowest height up.
                     var brepBranch = breps6.Branches[branchIndex].Cast<GH_Brep>().ToList();
 
-                    var mergedBranch = new List<GH_Brep>(orthobranch);
+                    var mergedBranch = new List<GH_Brep>();
                     mergedBranch.AddRange(brepBranch);
 
                     mergedTree.AppendRange(mergedBranch, orthoPath);

@@ -68,6 +68,11 @@ namespace BoxFish.Tests
             var blocks = Breps(outputs[1]);
             Assert.Equal(new[] { 1500.0, 900, 600 }.Select(l => l * 300 * 300), blocks.Select(b => Math.Round(Volume(b), 3)));
             Assert.Equal(new BoundingBox(P(-150, -150, -150), P(1350, 150, 150)).ToString(), blocks[0].GetBoundingBox(true).ToString());
+
+            // 11 points: one part of all 11, not 5, 3, 2 and a point left in no block.
+            outputs = new MyComponent1().Solve(Points(Run(P(0, 0), Vector3d.XAxis * 300, 11)), new GH_Structure<GH_Point>());
+            Assert.Equal(new[] { 11 }, ((GH_Structure<GH_Point>)outputs[0]).Branches.Select(b => b.Count));
+            Assert.Equal(new BoundingBox(P(-150, -150, -150), P(3150, 150, 150)).ToString(), Breps(outputs[1]).Single().GetBoundingBox(true).ToString());
         }
 
         [Fact]

@@ -34,12 +34,27 @@ namespace BoxFish.Tests
             var groups = (GH_Structure<GH_Brep>)new SlabBlocks().Solve(Points(row), curves, false)[1];
 
             // Turned back along X: edge pairs 300-600 and 2400-2700 stretch 2000 outward and are cut at
-            // the outline (0 and 3000); the five inner points make a 1500 block, listed with its group
-            // and again beside the trimmed pieces.
+            // the outline (0 and 3000); the five inner points make a 1500 block, listed once.
             var blocks = groups.get_Branch(new GH_Path(0)).Select(b => b.Value.GetBoundingBox(true)).OrderBy(b => b.Min.X).ToList();
             Assert.Single(groups.Paths);
-            Assert.Equal(new[] { (0.0, 750.0), (750, 2250), (750, 2250), (2250, 3000) }, blocks.Select(b => (Math.Round(b.Min.X, 6), Math.Round(b.Max.X, 6))));
+            Assert.Equal(new[] { (0.0, 750.0), (750, 2250), (2250, 3000) }, blocks.Select(b => (Math.Round(b.Min.X, 6), Math.Round(b.Max.X, 6))));
             Assert.All(blocks, b => Assert.Equal((300.0, 300.0), (Math.Round(b.Max.Y - b.Min.Y, 6), b.Max.Z - b.Min.Z)));
+        }
+
+        [Fact]
+        public void EveryLayerIsTrimmedByTheOutlineAtItsOwnHeight()
+        {
+            // A parallelogram building of three layers, segmented and flattened as a user wires it.
+            var segment = new Building_Segmentation.Building_Segmentation().Solve(Building(600, P(0, 0), P(2400, 0), P(3300, 900), P(900, 900)));
+            var points = Tree((new GH_Path(0), ((GH_Structure<GH_Point>)segment[1]).FlattenData().AsEnumerable()));
+            var outlines = Tree((new GH_Path(0), ((GH_Structure<GH_Curve>)segment[3]).FlattenData().AsEnumerable()));
+
+            var groups = (GH_Structure<GH_Brep>)new SlabBlocks().Solve(points, outlines, false)[1];
+
+            // The outline stays where it lies, so each layer finds it and gets its edge pieces; each
+            // block is listed once.
+            Assert.Equal(new[] { 22, 22, 22 }, groups.Branches.Select(b => b.Count));
+            Assert.Equal(groups.DataCount, groups.FlattenData().Distinct().Count());
         }
 
         [Fact]
