@@ -47,7 +47,6 @@ namespace BoxFish.Visualisation
             for (int i = 0; i < blocks.Branches.Count; i++)
             {
                 List<GH_Brep> block = blocks.Branches[i]; // all the blocks
-                GH_Structure<GH_Brep> sortedbreps = new GH_Structure<GH_Brep>();
 
                 // identify the edges that you want to trim
                 // get a list of the edges
@@ -58,6 +57,7 @@ namespace BoxFish.Visualisation
                     {
                         //patches
                         BrepFace realface = realbrep.Faces[j];
+                        GH_Structure<GH_Brep> sortedbreps = new GH_Structure<GH_Brep>();
                         Vector3d normalAtPoint = realface.NormalAt(0.5, 0.5);
                         Point3d centerOfFace;
                         BoundingBox boundingBox = realface.GetBoundingBox(false);
@@ -90,9 +90,6 @@ namespace BoxFish.Visualisation
                             }
                         }
 
-                        // This runs once per face, while sortedbreps keeps growing across faces
-                        // and blocks of the branch, so paths filled by earlier faces are processed
-                        // again and their grooves are appended again.
                         foreach (GH_Path path in sortedbreps.Paths)
                         {
                             List<GH_Brep> breps = sortedbreps.get_DataList(path);
@@ -176,13 +173,12 @@ namespace BoxFish.Visualisation
                         }
                     }
 
-                    // groovedBrepsMiddle is never cleared, so on each block everything gathered so
-                    // far is appended to the output again.
                     foreach (GH_Path path in groovedBrepsMiddle.Paths)
                     {
                         List<GH_Brep> breps = groovedBrepsMiddle.get_DataList(path); // get EVERY brep
                         sortedbreps2.AppendRange(breps, path);
                     }
+                    groovedBrepsMiddle.Clear();
 
 
                 }

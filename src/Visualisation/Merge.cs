@@ -248,9 +248,9 @@ namespace BoxFish.Visualisation
                                 }
 
 
-                                // Moves the copy to the current row slot. Its minimum Y aligns
-                                // with the row offset and its minimum Z sits on zero.
-                                Transform translation = Transform.Translation(new Vector3d(transformXOffset, transformYOffset - breptransBox.Min.Y, -breptransBox.Min.Z));
+                                // Moves the copy to the current row slot. Its minimum X and Y
+                                // align with the slot's offsets and its minimum Z sits on zero.
+                                Transform translation = Transform.Translation(new Vector3d(transformXOffset - breptransBox.Min.X, transformYOffset - breptransBox.Min.Y, -breptransBox.Min.Z));
 
                                 transformedBrep.Transform(translation);
 
@@ -369,7 +369,7 @@ namespace BoxFish.Visualisation
 
             // Block Count function
             var blockCountDict = new Dictionary<int, string>();
-            var print = 1;
+            var print = 0;
 
             foreach (var catalogueBrep in partCatalogue)
             {
@@ -389,7 +389,7 @@ namespace BoxFish.Visualisation
                 }
 
                 // Rounding off to the nearest 100
-                double blockLength = Math.Ceiling(breplength / 100) * 100;
+                double blockLength = Math.Round(breplength / 100) * 100;
 
                 // Get the information About the blocks
                 var blockVolume = Math.Round(VolumeMassProperties.Compute(catalogueBrep).Volume, 3);
@@ -400,8 +400,6 @@ namespace BoxFish.Visualisation
                 var blocklengthinfo = "Length of Element is ";
                 var blockcountinfo = "Total Number of Elements is ";
 
-                // Keys start at 1, so the info paths run {1}, {2}, and so on, while the catalogue
-                // paths start at {0}.
                 blockCountDict.Add(print, blocklengthinfo + blockLength.ToString() + ", " + blockcountinfo + blockCount.ToString());
 
                 print = print + 1;
@@ -591,7 +589,7 @@ namespace BoxFish.Visualisation
         /// <summary>
         /// Draws each stored brep as a wireframe in the diffuse colour of its paired material.
         /// </summary>
-        public override void DrawViewportMeshes(IGH_PreviewArgs args)
+        public override void DrawViewportWires(IGH_PreviewArgs args)
         {
             for (int i = 0; i < _breps.Count; i++)
             {
@@ -602,7 +600,7 @@ namespace BoxFish.Visualisation
         /// <summary>
         /// Draws each stored brep shaded with its paired material.
         /// </summary>
-        public override void DrawViewportWires(IGH_PreviewArgs args)
+        public override void DrawViewportMeshes(IGH_PreviewArgs args)
         {
             for (int i = 0; i < _breps.Count; i++)
             {

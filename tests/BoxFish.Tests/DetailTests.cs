@@ -39,13 +39,19 @@ namespace BoxFish.Tests
         [Fact]
         public void GroovesHang60And180UnderTheEdgesOfUprightFaces()
         {
+            // Two blocks in one branch.
             var block = Block();
-            var grooves = (GH_Structure<GH_Brep>)new GroovedBlock().Solve(block, new GH_Structure<GH_Brep>())[0];
+            var brep = Breps(block).Single();
+            var blocks = Tree((new GH_Path(0), new[] { brep, Breps(Block()).Single() }.Select(b => new GH_Brep(b))));
+            var grooves = (GH_Structure<GH_Brep>)new GroovedBlock().Solve(blocks, new GH_Structure<GH_Brep>())[0];
 
             // Only the two long upright faces have edges over 320; level faces give no branch.
-            var brep = Breps(block).Single();
             var upright = Enumerable.Range(0, brep.Faces.Count).Where(j => brep.Faces[j].NormalAt(0.5, 0.5).Z == 0 && brep.Faces[j].Domain(0).Length > 320);
             Assert.Equal(upright.Select(j => new GH_Path(j, 0)), grooves.Paths);
+            // Each such face stores its block once per long edge (2), and each of the block's 8 level
+            // edges gives two strips: 32 a face a block, none appended again by a later face or block.
+            Assert.All(grooves.Branches, b => Assert.Equal(2 * 32, b.Count));
+            Assert.Equal(grooves.DataCount, grooves.FlattenData().Distinct().Count());
 
             // Strips 60 high hang 60 and 180 below each level edge (top at 150, bottom at -150); the
             // long ones stand 30 out from the face at y = -150, 1300 x 60 x 30.

@@ -61,19 +61,31 @@ namespace BoxFish.Tests
         public void MergeBlocksCataloguesAndCountsTheBlocks()
         {
             var merge = new Merge();
-            var outputs = merge.Solve(Blocks(Block(1300), Block(1300, 2000), Block(600)), Blocks(Block(900)), Blocks(Block(1300, 5000)));
+            var outputs = merge.Solve(Blocks(Block(1300, 2000), Block(1300), Block(620)), Blocks(Block(900)), Blocks(Block(1300, 5000)));
 
+            // Lengths to the nearest 100 (620 reads 600); the info shares the catalogue's paths {0}, {1}, {2}.
+            var info = (GH_Structure<GH_String>)outputs[2];
             Assert.Equal(new[] { "Length of Element is 1300, Total Number of Elements is 3", "Length of Element is 600, Total Number of Elements is 1",
-                "Length of Element is 900, Total Number of Elements is 1" }, ((GH_Structure<GH_String>)outputs[2]).FlattenData().Select(s => s.Value));
+                "Length of Element is 900, Total Number of Elements is 1" }, info.FlattenData().Select(s => s.Value));
             Assert.Equal(new[] { 3, 1, 1 }, ((GH_Structure<GH_Brep>)outputs[0]).Branches.Select(b => b.Count));
             Assert.Equal(3, ((GH_Structure<GH_Brep>)outputs[1]).DataCount);
-            // The catalogue stands beside the blocks: its centre 5000 past their largest X (6300).
-            var catalogue = new BoundingBox(Breps(outputs[1]).SelectMany(b => new[] { b.GetBoundingBox(true).Min, b.GetBoundingBox(true).Max }));
+            Assert.Equal(((GH_Structure<GH_Brep>)outputs[1]).Paths, info.Paths);
+            Assert.Equal(new GH_Path(0), info.Paths[0]);
+            // The catalogue stands beside the blocks: its centre 5000 past their largest X (6300);
+            // each part starts 2000 after the end of the one before it, wherever its block stood
+            // (the 1300 part is copied from the block at X 2000).
+            var boxes = Breps(outputs[1]).Select(b => b.GetBoundingBox(true)).ToList();
+            var catalogue = new BoundingBox(boxes.SelectMany(b => new[] { b.Min, b.Max }));
             Assert.True(catalogue.Min.X > 6300);
+            Assert.Equal(new[] { 2000.0, 2000.0 }, boxes.Skip(1).Select((b, i) => Math.Round(b.Min.X - boxes[i].Max.X, 6)));
 
+            // The wire pass draws wires and the mesh pass shaded breps, each every block and part.
             var display = new DisplayPipeline();
             merge.DrawViewportWires(new GH_PreviewArgs(display));
-            Assert.Equal(5 + 3, display.Calls.Count);
+            var shaded = new DisplayPipeline();
+            merge.DrawViewportMeshes(new GH_PreviewArgs(shaded));
+            Assert.Equal(Enumerable.Repeat("Wires", 5 + 3), display.Calls.Select(c => c.Kind));
+            Assert.Equal(Enumerable.Repeat("Shaded", 5 + 3), shaded.Calls.Select(c => c.Kind));
             // The clipping box is the one that holds every drawn brep, blocks and catalogue alike.
             var drawn = new BoundingBox(display.Calls.SelectMany(c => new[] { c.Brep.GetBoundingBox(true).Min, c.Brep.GetBoundingBox(true).Max }));
             Assert.Equal(drawn.ToString(), merge.ClippingBox.ToString());
