@@ -57,7 +57,7 @@ namespace Rhino.Geometry
             Vector3d y = Vector3d.CrossProduct(z, x);
             var us = loop.Select(p => (p - loop[0]) * x).ToList();
             var vs = loop.Select(p => (p - loop[0]) * y).ToList();
-            frame = new Plane(loop[0] + x * us.Min() + y * vs.Min(), x, y);
+            frame = new Plane(loop[0] + x * us.Min() + y * vs.Min(), x, y) { ZAxis = z };
             width = us.Max() - us.Min();
             height = vs.Max() - vs.Min();
         }
