@@ -87,10 +87,10 @@ namespace BoxFish
             List<Polyline> straightenedPolylines = new List<Polyline>(); // Create a list to store straightened polylines
 
             // These are the snap targets in degrees. VectorAngle returns 0 to 180, so 270 and 300
-            // are never the closest value. On an equal tie the earlier entry wins, because the
-            // comparison is strict. For example, 52.5 rounds to 52, which is 7 from 45 and 8 from
-            // 60, so it snaps to 45.
-            List<double> anglesToCheck = new List<double>() {30,45,60,90,120,270,300};
+            // are never the closest value. 0 keeps a straight run straight. On an equal tie the
+            // earlier entry wins, because the comparison is strict. For example, 52.5 rounds to
+            // 52, which is 7 from 45 and 8 from 60, so it snaps to 45.
+            List<double> anglesToCheck = new List<double>() {0,30,45,60,90,120,270,300};
 
             for (int z = 0; z < cPolyline.Count; z++)
             {
@@ -102,16 +102,16 @@ namespace BoxFish
                 do
                 {
                     counter++;
-                    // The loop stops one vertex short, so the last segment is never used as
-                    // vecStart. The modulo wraps the index for the i+2 lookup.
-                    for (int i = 0; i < currentPolyline.Count - 1; i++)
+                    // The loop stops two vertices short: a closed polyline repeats its first point
+                    // at the end, and the segment after that closing point has no length, so the
+                    // turn there is not snapped.
+                    for (int i = 0; i < currentPolyline.Count - 2; i++)
                     {
                         Vector3d vecStart = currentPolyline[(i + 1) % currentPolyline.Count] - currentPolyline[i];
                         Vector3d vecEnd = currentPolyline[(i + 2) % currentPolyline.Count] - currentPolyline[(i + 1) % currentPolyline.Count];
 
                         // This is the unsigned turning angle between consecutive segments, not the
-                        // interior angle. A straight run measures 0, which is closest to 30 and
-                        // gets bent.
+                        // interior angle. A straight run measures 0.
                         angle = Vector3d.VectorAngle(vecStart, vecEnd);
                         angle = RhinoMath.ToDegrees(angle);
 
@@ -135,11 +135,12 @@ namespace BoxFish
                         if (Math.Abs(roundedAngle - angleToUse) > 0.001)
                         {
                             Vector3d newVec = new Vector3d(vecStart);
-                            // The rotation is about world Z by the signed gap to the target. The
+                            // The rotation is about world Z by the gap to the target, against the
+                            // turn's sense (a left turn is opened by turning vecStart right). The
                             // next vertex is moved so that the segment keeps its length and
                             // changes only its direction. This assumes the contour lies in a
                             // horizontal plane.
-                            newVec.Rotate((angleToUse - roundedAngle) * Math.PI / 180.0, Vector3d.ZAxis);
+                            newVec.Rotate(-Math.Sign(Vector3d.CrossProduct(vecStart, vecEnd).Z) * (angleToUse - roundedAngle) * Math.PI / 180.0, Vector3d.ZAxis);
                             currentPolyline[(i + 1) % currentPolyline.Count] = currentPolyline[i] + newVec;
                         }
                     }

@@ -138,9 +138,9 @@ namespace BoxFish.Building_Segmentation
                 var newFace = face;
                 var normal = newFace.NormalAt(newFace.Domain(0).Mid, newFace.Domain(1).Mid);
                 faceNormals.Add(normal);
-                // Only faces whose normal at the domain midpoint is exactly vertical, up or down,
-                // pass this check. A face tilted by any rounding amount is left out.
-                if (Math.Abs(normal.Z) == 1) selectedFaces.Add(face.DuplicateSurface());
+                // Only faces whose normal at the domain midpoint is vertical, up or down, within
+                // rounding, pass this check.
+                if (Math.Abs(Math.Abs(normal.Z) - 1) <= RhinoMath.ZeroTolerance) selectedFaces.Add(face.DuplicateSurface());
             }
             //Calculate faceCenters
             var faceCenters = new List<Point3d>();
@@ -155,6 +155,8 @@ namespace BoxFish.Building_Segmentation
             foreach (var curve in contourList)
             {
                 var areaProperties = AreaMassProperties.Compute(curve);
+                // An open contour encloses no area, so it has no centre.
+                if (areaProperties == null) continue;
                 var center = areaProperties.Centroid;
                 curveCenters.Add(center);
             }
@@ -204,12 +206,12 @@ namespace BoxFish.Building_Segmentation
 
             // Calculate level differences
             var levelDifferences = new List<double>();
-            // Pairs the i-th lowest face with the i-th lowest matched contour. This needs at least
-            // as many matched contour centres as selected faces, or the index throws.
+            // Pairs each face with the matched contour 0 to 250 below it. A face with none stays
+            // where it is.
             for (int i = 0; i < selectedFaces.Count; i++)
             {
                 double faceZ = faceCenters[i].Z;
-                double curveCenterZ = matchedCurveCenters[i].Z;
+                double curveCenterZ = matchedCurveCenters.Select(c => c.Z).Where(z => faceZ - z >= lowerBound && faceZ - z <= upperBound).DefaultIfEmpty(faceZ).First();
                 double difference = faceZ - curveCenterZ;
                 levelDifferences.Add(difference);
             }
@@ -317,7 +319,7 @@ namespace BoxFish.Building_Segmentation
             
                 foreach (var curve in contourList)
                 {
-                    var curveCentroid = AreaMassProperties.Compute(curve).Centroid;
+                    var curveCentroid = AreaMassProperties.Compute(curve)?.Centroid ?? Point3d.Unset;
                     // A contour is collected for a matched centre when its own centroid is within
                     // 1 unit. Contours whose centroids coincide all land in that centre's branch.
                     if (curveCentroid.DistanceTo(centroidPoint) < 1.0)

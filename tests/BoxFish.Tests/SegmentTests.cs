@@ -31,6 +31,14 @@ namespace BoxFish.Tests
             Assert.Equal(900, result.GetBoundingBox(true).Max.Z);
             foreach (double z in new[] { 150, 450, 750 })
                 Assert.All(Turns(result, z), t => Assert.InRange(t, 89, 91));
+
+            // An L whose inner wall leans 5 degrees: its inner turns, the other way round, snap too.
+            var leaning = (Brep)new ModifyGeometry().Solve(Building(900, P(0, 0), P(2400, 0), P(2400, 1200), P(1200, 1200), P(1095, 2400), P(0, 2400)))[0];
+            Assert.All(Turns(leaning, 450), t => Assert.InRange(t, 89, 91));
+
+            // A 4 degree kink in a long wall is straightened, not bent to 30.
+            var kinked = (Brep)new ModifyGeometry().Solve(Building(900, P(0, 0), P(1200, 0), P(2400, 84), P(2400, 1200), P(0, 1200)))[0];
+            Assert.Equal(new[] { 0.0, 90, 90, 90, 90 }, Turns(kinked, 450).Select(t => Math.Round(t / 10) * 10).OrderBy(t => t));
         }
 
         [Fact]
@@ -85,8 +93,14 @@ namespace BoxFish.Tests
             Assert.Equal(new[] { 0.0, 900.0 }, ((GH_Structure<GH_Curve>)outputs[3]).FlattenData().Select(c => c.Value.PointAtStart.Z));
             Assert.All(((GH_Structure<GH_Point>)outputs[0]).get_Branch(new GH_Path(1)), p => Assert.Equal(900, p.Value.Z));
 
-            // 1160 high: the top is 260 above the last contour, so it has no contour to pair with.
-            Assert.Throws<ArgumentOutOfRangeException>(() => segment.Solve(Building(1160, P(0, 0), P(1200, 0), P(1200, 1200), P(0, 1200))));
+            // 1160 high: the top is 260 above the last contour, so it has no contour to pair with and stays.
+            outputs = segment.Solve(Building(1160, P(0, 0), P(1200, 0), P(1200, 1200), P(0, 1200)));
+            Assert.Equal(new[] { 0.0, 1160 }, ((GH_Structure<GH_Point>)outputs[0]).FlattenData().Select(p => p.Value.Z).Distinct());
+
+            // An upright fin on the roof gives open contours, which enclose nothing and are no outline.
+            var fin = Brep.CreateFromCornerPoints(P(0, 600, 900), P(1200, 600, 900), P(1200, 600, 1200), P(0, 600, 1200), 0.001);
+            outputs = segment.Solve(Brep.MergeBreps(new[] { Building(900, P(0, 0), P(1200, 0), P(1200, 1200), P(0, 1200)), fin }, 0.001));
+            Assert.Equal(new[] { 0.0, 900.0 }, ((GH_Structure<GH_Curve>)outputs[3]).FlattenData().Select(c => c.Value.PointAtStart.Z));
         }
     }
 }
