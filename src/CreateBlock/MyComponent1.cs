@@ -245,7 +245,7 @@ namespace BoxFish.CreateBlock
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 var columnPoints = columns[columnIndex];
-                var columnPath = flatTreeCoherantPoints.Paths[columnIndex];
+                var columnPath = flatTreeCoherantPoints.Paths[flatTreeCoherantPoints.Branches.IndexOf(columnPoints)];
                 int totalPointsInColumn = columnPoints.Count;
 
                 // Dynamically define block distribution based on points available
@@ -345,7 +345,7 @@ namespace BoxFish.CreateBlock
                 Point3d lastPoint = branchPoints[branchPoints.Count - 1].Value;
                 Point3d firstPoint = branchPoints[0].Value;
                 // This is the second-to-last point, not the second point. With exactly two points
-                // it equals firstPoint, so sideDirection2 and the cross product are both zero.
+                // it equals firstPoint, so sideDirection2 is zero.
                 Point3d secondPoint = branchPoints[branchPoints.Count - 2].Value;
 
 
@@ -371,8 +371,8 @@ namespace BoxFish.CreateBlock
                 Vector3d sideDirection1 = firstPoint - lastPoint;
                 Vector3d sideDirection2 = secondPoint - firstPoint;
 
-                // Compute the perpendicular normal vector
-                Vector3d normalVector = Vector3d.CrossProduct(sideDirection1, sideDirection2);
+                // The run is level, so the offset plane is horizontal: its normal is world Z
+                Vector3d normalVector = Vector3d.ZAxis;
                 normalVector.Unitize();
 
                 // Create the plane with the computed normal

@@ -102,7 +102,7 @@ namespace BoxFish.CreateBlock
                     var curves = polylineTree.get_Branch(path).Cast<GH_Curve>().ToList();
                     // Points are looked up under the polyline's path, so each outline must share a
                     // branch path with its point set.
-                    var pts = outputPts.get_Branch(path).Cast<GH_Point>().ToList();
+                    var pts = outputPts.get_Branch(path)?.Cast<GH_Point>().ToList();
 
                     if (curves != null && curves.Count > 0 && pts != null && pts.Count > 0)
                     {
@@ -337,9 +337,8 @@ namespace BoxFish.CreateBlock
 
                         Vector3d side1 = near2 - near1;
                         Vector3d side2 = near3 - near2;
-                        // The plane normal comes from the run's direction and the vector from the
-                        // first to the second-to-last point.
-                        Vector3d normal = Vector3d.CrossProduct(side1, side2);
+                        // The run is level, so the offset plane is horizontal: its normal is world Z.
+                        Vector3d normal = Vector3d.ZAxis;
                         normal.Unitize();
 
                         Plane workingPlane = new Plane(near2, normal);
@@ -492,7 +491,7 @@ namespace BoxFish.CreateBlock
 
                         Vector3d side1 = near2 - near1;
                         Vector3d side2 = near3 - near2;
-                        Vector3d normal = Vector3d.CrossProduct(side1, side2);
+                        Vector3d normal = Vector3d.ZAxis;
                         normal.Unitize();
 
                         Plane workingPlane = new Plane(near2, normal);
@@ -575,7 +574,7 @@ namespace BoxFish.CreateBlock
 
                         Vector3d side1 = near2 - near1;
                         Vector3d side2 = near3 - near2;
-                        Vector3d normal = Vector3d.CrossProduct(side1, side2);
+                        Vector3d normal = Vector3d.ZAxis;
                         normal.Unitize();
 
                         Plane workingPlane = new Plane(near2, normal);
@@ -737,7 +736,7 @@ namespace BoxFish.CreateBlock
                             {
                                 // Capping closes the extrusion ends so the boolean split has a
                                 // closed cutter.
-                                breps.CapPlanarHoles(0.001);
+                                breps = breps.CapPlanarHoles(0.001);
                             }
 
                             // Split original Brep using the new Brep

@@ -170,7 +170,7 @@ namespace BoxFish.NewFolder
                     // Neighbours already written to any earlier result branch are skipped, so each
                     // branch depends on the order in which earlier column-edge points were
                     // processed.
-                    adjacentVertices = adjacentVertices.Where(vertex => !results.AllData(true).Contains(vertex)).ToList();
+                    adjacentVertices = adjacentVertices.Where(vertex => !results.AllData(true).Any(p => ((GH_Point)p).Value == vertex.Value)).ToList();
                     GH_Point closestVertex= null;
 
                     for (int i = 0; i < adjacentVertices.Count; i++)
@@ -411,9 +411,9 @@ namespace BoxFish.NewFolder
                     Vector3d vector1 = endPoint - startPoint;
                     Vector3d vector2 = secondEndPoint - endPoint;
 
-                    // The offset plane is set by the two legs; if the legs are parallel the cross
-                    // product is zero and the plane has no usable normal.
-                    Vector3d normalDir = Vector3d.CrossProduct(vector1, vector2);
+                    // The legs are level, so the offset plane is horizontal: its normal is world Z,
+                    // also where the legs are parallel.
+                    Vector3d normalDir = Vector3d.ZAxis;
                     normalDir.Unitize();
                     Plane plane = new Plane(endPoint, normalDir);
                     // Offsetting by plus and minus half the spacing gives a band 300 units wide

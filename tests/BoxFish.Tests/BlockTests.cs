@@ -55,6 +55,10 @@ namespace BoxFish.Tests
             Assert.Equal(P(309, 0, 1000), corners.Branches[1][1].Value);
             // Legs of 600 lengthened by 150: a band 1500 long, 300 wide and 300 high.
             Assert.Equal(1500.0 * 300 * 300, Volume(Breps(outputs[1]).Single()), 3);
+
+            // Two corners 600 apart along a wall: the wall point between them is a leg of the first only.
+            outputs = new CornerBlock().Solve(Points(P(300, 0), P(0, 300), P(600, 300)), Points(), Points(P(0, 0), P(600, 0)));
+            Assert.Equal(new[] { 3, 2 }, ((GH_Structure<GH_Point>)outputs[0]).Branches.Select(b => b.Count));
         }
 
         [Fact]
@@ -80,13 +84,15 @@ namespace BoxFish.Tests
         {
             // 21 points: one block of 5, 3, 2 and the remainder of 11, not two blocks and one point.
             // The run further along X is the odd column, parted 2, 3, 5. Points next to a corner go.
+            // That run is listed first, so it is found first and keeps its path {0;0}.
             var first = Run(P(0, 0), Vector3d.XAxis * 300, 21);
             var second = Run(P(10000, 0), Vector3d.YAxis * 300, 11);
-            var outputs = new MyComponent1().Solve(Points(first.Concat(second).ToArray()), Points(P(10000, 3000.5)));
+            var outputs = new MyComponent1().Solve(Points(second.Concat(first).ToArray()), Points(P(10000, 3000.5)));
             var parts = (GH_Structure<GH_Point>)outputs[0];
 
-            Assert.Equal(new[] { 5, 3, 2, 11, 2, 3, 5 }, parts.Branches.Select(b => b.Count));
-            Assert.Equal(new GH_Path(0, 1, 2), parts.Paths.Last());
+            Assert.Equal(new[] { 2, 3, 5, 5, 3, 2, 11 }, parts.Branches.Select(b => b.Count));
+            Assert.All(parts.Paths.Take(3), p => Assert.All(parts.get_Branch(p), q => Assert.Equal(10000, q.Value.X)));
+            Assert.Equal(new GH_Path(0, 1, 3), parts.Paths.Last());
         }
 
         [Fact]

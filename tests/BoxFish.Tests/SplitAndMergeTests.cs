@@ -55,6 +55,11 @@ namespace BoxFish.Tests
             // block is listed once.
             Assert.Equal(new[] { 22, 22, 22 }, groups.Branches.Select(b => b.Count));
             Assert.Equal(groups.DataCount, groups.FlattenData().Distinct().Count());
+
+            // Wired straight, the outline under {1} has no points under its path and is passed over;
+            // the one under {0} lies within 300 of every layer, so the blocks are the same.
+            groups = (GH_Structure<GH_Brep>)new SlabBlocks().Solve(segment[1], segment[3], false)[1];
+            Assert.Equal(new[] { 22, 22, 22 }, groups.Branches.Select(b => b.Count));
         }
 
         [Fact]
