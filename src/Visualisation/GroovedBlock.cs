@@ -44,9 +44,10 @@ namespace BoxFish.Visualisation
             GH_Structure<GH_Brep> sortedbreps2 = new GH_Structure<GH_Brep>();
 
 
-            for (int i = 0; i < blocks.Branches.Count; i++)
+            var allBranches = blocks.Branches.Concat(cornerBlocks.Branches).ToList(); // wall blocks, then corner blocks
+            for (int i = 0; i < allBranches.Count; i++)
             {
-                List<GH_Brep> block = blocks.Branches[i]; // all the blocks
+                List<GH_Brep> block = allBranches[i]; // all the blocks
 
                 // identify the edges that you want to trim
                 // get a list of the edges
@@ -57,16 +58,15 @@ namespace BoxFish.Visualisation
                     {
                         //patches
                         BrepFace realface = realbrep.Faces[j];
-                        GH_Structure<GH_Brep> sortedbreps = new GH_Structure<GH_Brep>();
+                        GH_Structure<GH_Curve> sortedbreps = new GH_Structure<GH_Curve>();
                         Vector3d normalAtPoint = realface.NormalAt(0.5, 0.5);
                         Point3d centerOfFace;
                         BoundingBox boundingBox = realface.GetBoundingBox(false);
                         centerOfFace = boundingBox.Center;
 
-                        // The two comparisons together hold only when Z is exactly zero, so only
-                        // faces whose normal at the parameter midpoint is exactly horizontal are
-                        // processed; a face tilted by any rounding amount is skipped.
-                        if (normalAtPoint.Z >= 0 && normalAtPoint.Z <= 0)
+                        // Only faces whose normal at the parameter midpoint is horizontal, within
+                        // rounding, are processed.
+                        if (Math.Abs(normalAtPoint.Z) <= RhinoMath.ZeroTolerance)
                         {
                             for (var k = 0; k < realface.Loops.Count; k++)
                             {
@@ -77,14 +77,13 @@ namespace BoxFish.Visualisation
                                     // edges add no grooves.
                                     if (edge.GetLength() > 320) // more than one cell                          
                                     {           
-                                        // What is stored is the whole brep that owns the edge, not
-                                        // the edge itself, so every later step works on all edges
-                                        // of that brep.
-                                        GH_Brep edgebrep = new GH_Brep(edge.Brep); // edge.Brep may not be Brep object that edge is being projected on
-                                        // Entries are keyed by face index and loop index, so
-                                        // qualifying edges from the same loop collect under one
+                                        // What is stored is a copy of the edge itself, so every
+                                        // later step works on that edge alone.
+                                        GH_Curve edgebrep = new GH_Curve(edge.DuplicateCurve());
+                                        // Entries are keyed by branch, block, face and loop index,
+                                        // so qualifying edges from the same loop collect under one
                                         // path.
-                                        sortedbreps.Append(edgebrep, new GH_Path(j, k)); // conserves the order of the block                     
+                                        sortedbreps.Append(edgebrep, new GH_Path(i, block.IndexOf(brep), j, k)); // conserves the order of the block                     
                                     }
                                 }
                             }
@@ -92,23 +91,21 @@ namespace BoxFish.Visualisation
 
                         foreach (GH_Path path in sortedbreps.Paths)
                         {
-                            List<GH_Brep> breps = sortedbreps.get_DataList(path);
+                            List<GH_Curve> breps = sortedbreps.get_DataList(path);
                             if (breps.Count > 0)
                             {
-                                // For each stored brep, the highest edge midpoint Z is taken; maxZ
-                                // is the largest of those values over the path.
-                                double maxZ = breps.Max(edge => edge.Value.Edges.Select(e => e.ToNurbsCurve())
-                                      .Max(c => c.PointAtNormalizedLength(0.5).Z));
+                                // maxZ is the highest edge midpoint Z over the path.
+                                double maxZ = breps.Max(edge => edge.Value
+                                      .PointAtNormalizedLength(0.5).Z);
 
-                                // Exact equality with maxZ keeps only the breps that reach the top
-                                // value; since each entry is the owning brep, equal copies all
-                                // pass.
-                                foreach (GH_Brep edge in breps.Where(edge => edge.Value.Edges.Select(e => e.ToNurbsCurve()).Max(c => c.PointAtNormalizedLength(0.5).Z) == maxZ))
+                                // Exact equality with maxZ keeps only the edges that reach the top
+                                // value.
+                                foreach (GH_Curve edge in breps.Where(edge => edge.Value.PointAtNormalizedLength(0.5).Z == maxZ))
                                 {
                                    
                                     if (edge.Value != null)
                                     {
-                                        foreach (BrepEdge e in edge.Value.Edges)
+                                        foreach (Curve e in new[] { edge.Value })
                                         {
                                             Curve offset1 = e.DuplicateCurve();
                                             // The two copies sit 60 and 120 units below the edge,
@@ -186,8 +183,8 @@ namespace BoxFish.Visualisation
 
             }
 
-            // Output paths come from face and loop indices, not from the input branch index, so
-            // results from different branches and blocks can share a path.
+            // Output paths are {branch; block; face; loop}, wall blocks' branches first, then
+            // corner blocks'.
             DA.SetDataTree(0, sortedbreps2);
         }
 

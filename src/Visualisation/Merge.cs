@@ -394,8 +394,8 @@ namespace BoxFish.Visualisation
                 // Get the information About the blocks
                 var blockVolume = Math.Round(VolumeMassProperties.Compute(catalogueBrep).Volume, 3);
                 // The volume is recomputed on the moved copy and rounded to 3 places. The count is
-                // found only when the result exactly equals a stored key; otherwise it is 0.
-                var blockCount = distinctVolumes.ContainsKey(blockVolume) ? distinctVolumes[blockVolume] : 0;
+                // read under the key of the part that the copy was made from, at the same index.
+                var blockCount = distinctVolumes[volumesList[print]];
 
                 var blocklengthinfo = "Length of Element is ";
                 var blockcountinfo = "Total Number of Elements is ";

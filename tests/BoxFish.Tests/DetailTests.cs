@@ -37,27 +37,26 @@ namespace BoxFish.Tests
         }
 
         [Fact]
-        public void GroovesHang60And180UnderTheEdgesOfUprightFaces()
+        public void GroovesHang60And180UnderTheTopEdgeOfEachUprightFace()
         {
-            // Two blocks in one branch.
+            // Two blocks in one branch, and an L-shaped corner block with legs 1050 long.
             var block = Block();
             var brep = Breps(block).Single();
             var blocks = Tree((new GH_Path(0), new[] { brep, Breps(Block()).Single() }.Select(b => new GH_Brep(b))));
-            var grooves = (GH_Structure<GH_Brep>)new GroovedBlock().Solve(blocks, new GH_Structure<GH_Brep>())[0];
+            var corner = Building(300, P(0, 0, -150), P(1050, 0, -150), P(1050, 300, -150), P(300, 300, -150), P(300, 1050, -150), P(0, 1050, -150));
+            var grooves = (GH_Structure<GH_Brep>)new GroovedBlock().Solve(blocks, Tree((new GH_Path(0), new[] { new GH_Brep(corner) }.AsEnumerable())))[0];
 
-            // Only the two long upright faces have edges over 320; level faces give no branch.
+            // Each block's two long upright faces get a branch {branch; block; face; loop}, and so do the
+            // corner block's four upright faces over 320; level faces get none.
             var upright = Enumerable.Range(0, brep.Faces.Count).Where(j => brep.Faces[j].NormalAt(0.5, 0.5).Z == 0 && brep.Faces[j].Domain(0).Length > 320);
-            Assert.Equal(upright.Select(j => new GH_Path(j, 0)), grooves.Paths);
-            // Each such face stores its block once per long edge (2), and each of the block's 8 level
-            // edges gives two strips: 32 a face a block, none appended again by a later face or block.
-            Assert.All(grooves.Branches, b => Assert.Equal(2 * 32, b.Count));
-            Assert.Equal(grooves.DataCount, grooves.FlattenData().Distinct().Count());
+            Assert.Equal(new[] { 0, 1 }.SelectMany(b => upright.Select(j => new GH_Path(0, b, j, 0))), grooves.Paths.Take(4));
+            Assert.Equal(4, grooves.Paths.Count(p => p.Indices[0] == 1));
 
-            // Strips 60 high hang 60 and 180 below each level edge (top at 150, bottom at -150); the
-            // long ones stand 30 out from the face at y = -150, 1300 x 60 x 30.
-            var boxes = grooves.FlattenData().Select(g => g.Value.GetBoundingBox(true)).ToList();
-            var heights = boxes.Where(b => b.Max.Z - b.Min.Z == 60).Select(b => (b.Min.Z, b.Max.Z)).Distinct().OrderBy(z => z.Item1);
-            Assert.Equal(new[] { (-390.0, -330.0), (-270.0, -210.0), (-90.0, -30.0), (30.0, 90.0) }, heights);
+            // Only a face's top edge (at 150) gives strips: two, 60 high, hanging 60 and 180 below it.
+            Assert.All(grooves.Branches, b => Assert.Equal(2, b.Count));
+            var heights = grooves.FlattenData().Select(g => g.Value.GetBoundingBox(true)).Select(b => (b.Min.Z, b.Max.Z)).Distinct().OrderBy(z => z.Item1);
+            Assert.Equal(new[] { (-90.0, -30.0), (30.0, 90.0) }, heights);
+            // The block's stand 30 out from its face at y = -150, 1300 x 60 x 30.
             Assert.Contains(grooves.FlattenData(), g => g.Value.GetBoundingBox(true).Min.Y == -180 && System.Math.Abs(Volume(g.Value) - 1300 * 60 * 30) < 1e-3);
         }
     }

@@ -110,6 +110,13 @@ namespace BoxFish.Tests
             // The fourth part starts a new row, the widest of the first row (2000) plus 2000 further on.
             Assert.Equal(boxes[0].Min.X, boxes[3].Min.X, 6);
             Assert.Equal(4000, boxes[3].Min.Y - boxes[0].Min.Y, 6);
+
+            // A block of 1500.5 x 300.01 x 300.1 turned 30 degrees: its copy, turned back, rounds to
+            // another volume, but its count is still read.
+            var turned = Building(300.1, P(5000, 0), P(6500.5, 0), P(6500.5, 300.01), P(5000, 300.01));
+            turned.Transform(Transform.Rotation(Math.PI / 6, Vector3d.ZAxis, Point3d.Origin));
+            outputs = new Merge().Solve(Blocks(turned), Blocks(), Blocks());
+            Assert.Equal("Length of Element is 1500, Total Number of Elements is 1", ((GH_Structure<GH_String>)outputs[2]).FlattenData().Single().Value);
         }
 
         [Fact]
