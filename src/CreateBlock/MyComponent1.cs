@@ -344,9 +344,6 @@ namespace BoxFish.CreateBlock
                 // Get the first and last points of the branch
                 Point3d lastPoint = branchPoints[branchPoints.Count - 1].Value;
                 Point3d firstPoint = branchPoints[0].Value;
-                // This is the second-to-last point, not the second point. With exactly two points
-                // it equals firstPoint, so sideDirection2 is zero.
-                Point3d secondPoint = branchPoints[branchPoints.Count - 2].Value;
 
 
 
@@ -367,13 +364,8 @@ namespace BoxFish.CreateBlock
 
                 // Create two offset curves: one offset inward and one outward by half the voxel size
                 // Define a plane for the offset based on the branch path (using the first point as the plane origin)
-                // Calculate direction vectors for the first two sides
-                Vector3d sideDirection1 = firstPoint - lastPoint;
-                Vector3d sideDirection2 = secondPoint - firstPoint;
-
                 // The run is level, so the offset plane is horizontal: its normal is world Z
                 Vector3d normalVector = Vector3d.ZAxis;
-                normalVector.Unitize();
 
                 // Create the plane with the computed normal
                 Plane planeXY = new Plane(firstPoint, normalVector);

@@ -315,8 +315,8 @@ namespace BoxFish.CreateBlock
                 for (int i = 0; i < dividedPoints.Branches.Count; i++)
                 {
                     double dist = heightBrep / 2;
-                    // A run always has at least two points, so the last, first and second-to-last
-                    // indices below are valid; with exactly two, near3 is the same point as near2.
+                    // A run always has at least two points, so the last and first indices below are
+                    // valid.
                     var path = dividedPoints.Paths[i];
                     var pts = dividedPoints.get_Branch(path).OfType<GH_Point>().ToList();
 
@@ -324,7 +324,6 @@ namespace BoxFish.CreateBlock
                     {
                         var near1 = pts[pts.Count - 1].Value;
                         var near2 = pts[0].Value;
-                        var near3 = pts[pts.Count - 2].Value;
 
                         Line line = new Line(near2, near1);
                         // The run is extended by half the block height at each end, so a box over
@@ -335,11 +334,8 @@ namespace BoxFish.CreateBlock
                         curve = Curve.JoinCurves(new[] { curve })[0];
                         newCurves.Append(new GH_Curve(curve), path);
 
-                        Vector3d side1 = near2 - near1;
-                        Vector3d side2 = near3 - near2;
                         // The run is level, so the offset plane is horizontal: its normal is world Z.
                         Vector3d normal = Vector3d.ZAxis;
-                        normal.Unitize();
 
                         Plane workingPlane = new Plane(near2, normal);
 
@@ -481,7 +477,6 @@ namespace BoxFish.CreateBlock
                     {
                         var near1 = pts[pts.Count - 1].Value;
                         var near2 = pts[0].Value;
-                        var near3 = pts[pts.Count - 2].Value;
 
                         Line line = new Line(near2, near1);
                         Line lineCurve = new Line(line.From - dist * line.UnitTangent, line.To + dist * line.UnitTangent);
@@ -489,10 +484,7 @@ namespace BoxFish.CreateBlock
                         curve = Curve.JoinCurves(new[] { curve })[0];
                         newCurves.Append(new GH_Curve(curve), path);
 
-                        Vector3d side1 = near2 - near1;
-                        Vector3d side2 = near3 - near2;
                         Vector3d normal = Vector3d.ZAxis;
-                        normal.Unitize();
 
                         Plane workingPlane = new Plane(near2, normal);
 
@@ -561,7 +553,6 @@ namespace BoxFish.CreateBlock
                     {
                         var near1 = pts[pts.Count - 1].Value;
                         var near2 = pts[0].Value;
-                        var near3 = pts[pts.Count - 2].Value;
 
                         Line line = new Line(near2, near1);
                         // The edge piece is stretched 2000 units past its outer point but only
@@ -572,10 +563,7 @@ namespace BoxFish.CreateBlock
                         curve = Curve.JoinCurves(new[] { curve })[0];
                         newCurvesFinal.Append(new GH_Curve(curve), path);
 
-                        Vector3d side1 = near2 - near1;
-                        Vector3d side2 = near3 - near2;
                         Vector3d normal = Vector3d.ZAxis;
-                        normal.Unitize();
 
                         Plane workingPlane = new Plane(near2, normal);
 

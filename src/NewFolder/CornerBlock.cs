@@ -408,13 +408,9 @@ namespace BoxFish.NewFolder
                     generatedOffsetCrv.Append(new GH_Curve(translatedline), path);
 
 
-                    Vector3d vector1 = endPoint - startPoint;
-                    Vector3d vector2 = secondEndPoint - endPoint;
-
                     // The legs are level, so the offset plane is horizontal: its normal is world Z,
                     // also where the legs are parallel.
                     Vector3d normalDir = Vector3d.ZAxis;
-                    normalDir.Unitize();
                     Plane plane = new Plane(endPoint, normalDir);
                     // Offsetting by plus and minus half the spacing gives a band 300 units wide
                     // centred on the corner polyline.

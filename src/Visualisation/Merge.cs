@@ -392,9 +392,8 @@ namespace BoxFish.Visualisation
                 double blockLength = Math.Round(breplength / 100) * 100;
 
                 // Get the information About the blocks
-                var blockVolume = Math.Round(VolumeMassProperties.Compute(catalogueBrep).Volume, 3);
-                // The volume is recomputed on the moved copy and rounded to 3 places. The count is
-                // read under the key of the part that the copy was made from, at the same index.
+                // The count is read under the volume key of the part that the copy was made from,
+                // at the same index.
                 var blockCount = distinctVolumes[volumesList[print]];
 
                 var blocklengthinfo = "Length of Element is ";
