@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using BoxFish.CreateBlock;
-using BoxFish.NewFolder;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -64,7 +63,7 @@ namespace BoxFish.Tests
         [Fact]
         public void CreateWallCutsARunIntoParts()
         {
-            var outputs = new MyComponent1().Solve(Points(Run(P(0, 0), Vector3d.XAxis * 300, 10)), new GH_Structure<GH_Point>());
+            var outputs = new WallBlock().Solve(Points(Run(P(0, 0), Vector3d.XAxis * 300, 10)), new GH_Structure<GH_Point>());
             var parts = (GH_Structure<GH_Point>)outputs[0];
 
             Assert.Equal(new[] { 5, 3, 2 }, parts.Branches.Select(b => b.Count));
@@ -74,7 +73,7 @@ namespace BoxFish.Tests
             Assert.Equal(new BoundingBox(P(-150, -150, -150), P(1350, 150, 150)).ToString(), blocks[0].GetBoundingBox(true).ToString());
 
             // 11 points: one part of all 11, not 5, 3, 2 and a point left in no block.
-            outputs = new MyComponent1().Solve(Points(Run(P(0, 0), Vector3d.XAxis * 300, 11)), new GH_Structure<GH_Point>());
+            outputs = new WallBlock().Solve(Points(Run(P(0, 0), Vector3d.XAxis * 300, 11)), new GH_Structure<GH_Point>());
             Assert.Equal(new[] { 11 }, ((GH_Structure<GH_Point>)outputs[0]).Branches.Select(b => b.Count));
             Assert.Equal(new BoundingBox(P(-150, -150, -150), P(3150, 150, 150)).ToString(), Breps(outputs[1]).Single().GetBoundingBox(true).ToString());
         }
@@ -87,7 +86,7 @@ namespace BoxFish.Tests
             // That run is listed first, so it is found first and keeps its path {0;0}.
             var first = Run(P(0, 0), Vector3d.XAxis * 300, 21);
             var second = Run(P(10000, 0), Vector3d.YAxis * 300, 11);
-            var outputs = new MyComponent1().Solve(Points(second.Concat(first).ToArray()), Points(P(10000, 3000.5)));
+            var outputs = new WallBlock().Solve(Points(second.Concat(first).ToArray()), Points(P(10000, 3000.5)));
             var parts = (GH_Structure<GH_Point>)outputs[0];
 
             Assert.Equal(new[] { 2, 3, 5, 5, 3, 2, 11 }, parts.Branches.Select(b => b.Count));

@@ -17,9 +17,9 @@ using BoxFish.Properties;
 
 namespace BoxFish.CreateBlock
 {
-    public class MyComponent1 : GH_Component
+    public class WallBlock : GH_Component
     {
-        public MyComponent1()
+        public WallBlock()
           : base("CreateWall", "WallBlock",
               "Create wall blocks from the pointcloud",
               "BoxFish", "Construct Geometry")

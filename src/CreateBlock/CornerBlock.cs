@@ -8,7 +8,7 @@ using Rhino.Geometry;
 using BoxFish.Properties;
 using QuikGraph;
 
-namespace BoxFish.NewFolder
+namespace BoxFish.CreateBlock
 {
     public class CornerBlock : GH_Component
     {
