@@ -61,9 +61,9 @@ namespace BoxFish.CreateBlock
 
             //Values that can modify the formulation of edges
             double dist_threshold = 10;//value used to manage tolerances during the computation of edges
-            var minColPolylinePoints = 8;
-            var maxColPolylinePoints = 4;
-            var midColPoints = 2;
+            var maxColPolylinePoints = 8;
+            var midColPolylinePoints = 4;
+            var minColPolylinePoints = 2;
             var SpacingIn3d = 300;
 
             GH_Structure<GH_Point> filteredWallTree = new GH_Structure<GH_Point>();
@@ -71,7 +71,7 @@ namespace BoxFish.CreateBlock
 
             for (int i = 0; i < wallPoints.PathCount; i++)
             {
-                List<GH_Point> branchData = wallPoints.get_Branch(i).Cast<GH_Point>().ToList().Where(point => point != null && point.IsValid).ToList();
+                List<GH_Point> branchData = wallPoints.get_Branch(i).Cast<GH_Point>().Where(point => point != null && point.IsValid).ToList();
 
                 if (branchData.Count > 0)
                 {
@@ -83,7 +83,7 @@ namespace BoxFish.CreateBlock
 
             for (int i = 0; i < slabPoints.PathCount; i++)
             {
-                List<GH_Point> branchData = slabPoints.get_Branch(i).Cast<GH_Point>().ToList().Where(point => point != null && point.IsValid).ToList();
+                List<GH_Point> branchData = slabPoints.get_Branch(i).Cast<GH_Point>().Where(point => point != null && point.IsValid).ToList();
 
                 if (branchData.Count > 0)
                 {
@@ -95,7 +95,7 @@ namespace BoxFish.CreateBlock
 
             for (int i = 0; i < columnPoints.PathCount; i++)
             {
-                List<GH_Point> branchData = columnPoints.get_Branch(i).Cast<GH_Point>().ToList().Where(point => point != null && point.IsValid).ToList();
+                List<GH_Point> branchData = columnPoints.get_Branch(i).Cast<GH_Point>().Where(point => point != null && point.IsValid).ToList();
 
                 if (branchData.Count > 0)
                 {
@@ -109,8 +109,7 @@ namespace BoxFish.CreateBlock
             for (int i = 0; i < filteredWallTree.Branches.Count; i++)
             {
                 List<GH_Point> vertices = filteredWallTree.Branches[i];
-                string vertexType = "";
-                vertexType = "Wall";
+                string vertexType = "Wall";
 
                 foreach (var vertex in vertices)
                 {
@@ -127,8 +126,7 @@ namespace BoxFish.CreateBlock
             for (int i = 0; i < filteredColTree.Branches.Count; i++)
             {
                 List<GH_Point> vertices = filteredColTree.Branches[i];
-                string vertexType = "";
-                vertexType = "ColumnEdge";
+                string vertexType = "ColumnEdge";
 
                 foreach (var vertex in vertices)
                 {
@@ -140,7 +138,7 @@ namespace BoxFish.CreateBlock
                 }
             }
             GH_Structure<GH_Point> results = new GH_Structure<GH_Point>();
-            var ColumnThick = 15.0;
+            var angleTolerance = 15.0;
             int pathIndex = 0;
             // resultsVertices and ColumnEdgeResults hold the same points; the first is used for
             // building edges and the second for walking the corners.
@@ -162,8 +160,7 @@ namespace BoxFish.CreateBlock
                 foreach (var edgePoint in ColumnEdgeResults)
                 {
                   
-                    var adjacentVertices = new List<GH_Point>();
-                    adjacentVertices = graph.AdjacentVertices(edgePoint).ToList();
+                    var adjacentVertices = graph.AdjacentVertices(edgePoint).ToList();
                     
                     var closestVertices = new List<GH_Point>();
 
@@ -208,10 +205,10 @@ namespace BoxFish.CreateBlock
                         {
                             Vector3d vertexVector = edgePoint.Value - vertex.Value;
                             double angleClosest = Vector3d.VectorAngle(closestVector, vertexVector) * (180 / Math.PI);
-                            // A candidate is kept only if it is more than ColumnThick degrees away
+                            // A candidate is kept only if it is more than angleTolerance degrees away
                             // from lying straight opposite the first neighbour, so the two legs
                             // from the edge point form a corner rather than one straight line.
-                            if (Math.Abs(180-angleClosest)> ColumnThick)
+                            if (Math.Abs(180-angleClosest)> angleTolerance)
                             {
                                 Point3d closestDistanceVertex1 = vertex.Value;
                                 if (Math.Abs(closestDistanceVertex1.DistanceTo(edgePoint.Value) - SpacingIn3d) < dist_threshold)
@@ -253,21 +250,21 @@ namespace BoxFish.CreateBlock
 
                 // This looks up the original graph vertex whose coordinates match the edge point,
                 // because the branch holds copies and graph lookup depends on that exact vertex.
-                var adjacentVertices_3 = graph.AdjacentVertices(vertexTypes.Where(pair => pair.Key.Value == edgeP.Value && pair.Value == "ColumnEdge").Select(pair => pair.Key).ToList()[0]).Select(vertex => new GH_Point(vertex.Value)).ToList();
-                adjacentVertices_3.RemoveAll(vertex => vertex.Value == edgeP.Value || vertex.Value == lastClosestVertex.Value || vertex.Value == lastSecondVertex.Value);
+                var edgeAdjacentVertices = graph.AdjacentVertices(vertexTypes.Where(pair => pair.Key.Value == edgeP.Value && pair.Value == "ColumnEdge").Select(pair => pair.Key).ToList()[0]).Select(vertex => new GH_Point(vertex.Value)).ToList();
+                edgeAdjacentVertices.RemoveAll(vertex => vertex.Value == edgeP.Value || vertex.Value == lastClosestVertex.Value || vertex.Value == lastSecondVertex.Value);
 
                 GH_Point nextVertex1 = null;
                 GH_Point nextVertex2 = null;
 
-                // With minColPolylinePoints = 8 this runs (8 - 2) / 2 = 3 times, adding two points
+                // With maxColPolylinePoints = 8 this runs (8 - 2) / 2 = 3 times, adding two points
                 // per pass, so a branch can reach at most 3 + 6 = 9 points.
-                for (int i = 0, p = (minColPolylinePoints - 2) / 2; i < p; i++)
+                for (int i = 0, p = (maxColPolylinePoints - 2) / 2; i < p; i++)
                 {
 
                     nextVertex1 = null;
                     nextVertex2 = null;
 
-                    foreach (var vertex in adjacentVertices_3.OrderBy(vertex => vertex.Value.DistanceTo(edgeP.Value)))
+                    foreach (var vertex in edgeAdjacentVertices.OrderBy(vertex => vertex.Value.DistanceTo(edgeP.Value)))
                    
                     {
                         var vertexCoord = vertex.Value;
@@ -286,7 +283,7 @@ namespace BoxFish.CreateBlock
 
                             // Rejects a candidate only when it is almost straight opposite both
                             // current leg directions as seen from the edge point.
-                            if (Math.Abs(180 - angle1)> ColumnThick || Math.Abs(180 - angle2) > ColumnThick)
+                            if (Math.Abs(180 - angle1)> angleTolerance || Math.Abs(180 - angle2) > angleTolerance)
                             {
                                 
                                 //nextVertex1
@@ -301,8 +298,8 @@ namespace BoxFish.CreateBlock
                             else if (nextVertex2 == null && nextVertex1.Value != vertex.Value && !branch.Contains(vertex))
                             {
                                
-                                double angle4 = Vector3d.VectorAngle(nextVertex1.Value - edgeP.Value, vertexVector) * (180 / Math.PI);
-                                if (Math.Abs(180 - angle4) > ColumnThick)
+                                double angle3 = Vector3d.VectorAngle(nextVertex1.Value - edgeP.Value, vertexVector) * (180 / Math.PI);
+                                if (Math.Abs(180 - angle3) > angleTolerance)
                                 {
 
                                     nextVertex2 = vertex;
@@ -327,8 +324,8 @@ namespace BoxFish.CreateBlock
                     lastClosestVertex = nextVertex1;
                     lastSecondVertex = nextVertex2;
 
-                    adjacentVertices_3.RemoveAll(vertex => vertex.Value == lastClosestVertex.Value);
-                    adjacentVertices_3.RemoveAll(vertex => vertex.Value == lastSecondVertex.Value);
+                    edgeAdjacentVertices.RemoveAll(vertex => vertex.Value == lastClosestVertex.Value);
+                    edgeAdjacentVertices.RemoveAll(vertex => vertex.Value == lastSecondVertex.Value);
                 }
                 }
             }
@@ -344,28 +341,28 @@ namespace BoxFish.CreateBlock
                     // Branches are cut to 9, 5 or 3 points, or kept whole when they have 2 points.
                     // A branch with a single point gets no path in finalOutput, so later branch
                     // indices no longer match the results paths.
-                    if (totalPoints >= minColPolylinePoints + 1)
+                    if (totalPoints >= maxColPolylinePoints + 1)
                     {
-                        for (int j = 0; j <minColPolylinePoints + 1; j++)
+                        for (int j = 0; j <maxColPolylinePoints + 1; j++)
                         {
                             finalOutput.Append(singleB[j], new GH_Path(branchIndex));
                         }
                     }
-                    else if (totalPoints < minColPolylinePoints + 1 && totalPoints >= maxColPolylinePoints + 1)
+                    else if (totalPoints < maxColPolylinePoints + 1 && totalPoints >= midColPolylinePoints + 1)
                     {
-                        for (int j = 0; j < maxColPolylinePoints + 1; j++)
+                        for (int j = 0; j < midColPolylinePoints + 1; j++)
                         {
                             finalOutput.Append(singleB[j], new GH_Path(branchIndex));
                         }
                     }
-                    else if (totalPoints < maxColPolylinePoints + 1 && totalPoints >= 3)
+                    else if (totalPoints < midColPolylinePoints + 1 && totalPoints >= 3)
                     {
                         for (int j = 0; j < 3; j++)
                         {
                             finalOutput.Append(singleB[j], new GH_Path(branchIndex));
                         }
                     }
-                    else if (totalPoints < 3 && totalPoints >= midColPoints)
+                    else if (totalPoints < 3 && totalPoints >= minColPolylinePoints)
                     {
                         finalOutput.AppendRange(singleB, new GH_Path(branchIndex));
                     }
@@ -433,11 +430,11 @@ namespace BoxFish.CreateBlock
                         Line connectingLine1 = new Line(translatedlineCurveA.PointAtStart, translatedlineCurveB.PointAtStart);
                         Line connectingLine2 = new Line(translatedlineCurveA.PointAtEnd, translatedlineCurveB.PointAtEnd);
 
-                        Curve[] d = Curve.JoinCurves(new[] { translatedlineCurveA, translatedlineCurveB, connectingLine1.ToNurbsCurve(), connectingLine2.ToNurbsCurve() });
+                        Curve[] joinedCurves = Curve.JoinCurves(new[] { translatedlineCurveA, translatedlineCurveB, connectingLine1.ToNurbsCurve(), connectingLine2.ToNurbsCurve() });
 
-                        if (d != null && d.Length > 0)
+                        if (joinedCurves != null && joinedCurves.Length > 0)
                         {
-                            foreach (var curve in d)
+                            foreach (var curve in joinedCurves)
                             {
                                 if (curve != null)
                                 {
