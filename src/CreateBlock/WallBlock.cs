@@ -66,7 +66,7 @@ namespace BoxFish.CreateBlock
             for (int i = 0; i < treeWallPointsPosition.PathCount; i++)
             {
                 var validPoints = treeWallPointsPosition.get_Branch(i)
-                    .Cast<GH_Point>().ToList()
+                    .Cast<GH_Point>()
                     .Where(point => point != null && point.IsValid).ToList();
 
                 if (validPoints.Count > 0)
@@ -78,7 +78,7 @@ namespace BoxFish.CreateBlock
             for (int i = 0; i < treePossibleCornersPosition.PathCount; i++)
             {
                 var validPoints = treePossibleCornersPosition.get_Branch(i)
-                    .Cast<GH_Point>().ToList()
+                    .Cast<GH_Point>()
                     .Where(point => point != null && point.IsValid).ToList();
 
                 if (validPoints.Count > 0)
@@ -93,7 +93,7 @@ namespace BoxFish.CreateBlock
             for (int i = 0; i < flatDataTreeWallPointsPosition.Branches.Count; i++)
             {
                 var Wall = flatDataTreeWallPointsPosition.Branches[i];
-                string indexLabel = ""; indexLabel = "Wall" + i.ToString();
+                string indexLabel = "Wall" + i.ToString();
 
                 foreach (var point in Wall)
                 {
@@ -324,7 +324,7 @@ namespace BoxFish.CreateBlock
 
             // Build the curves
             // Initialize the new GH_Structure
-            GH_Structure<GH_Curve> blockBounaryWall= new GH_Structure<GH_Curve>();
+            GH_Structure<GH_Curve> blockBoundaryWall= new GH_Structure<GH_Curve>();
             GH_Structure<GH_Curve> blockFaceWall = new GH_Structure<GH_Curve>();
             GH_Structure<GH_Brep> treeOfBrep = new GH_Structure<GH_Brep>();
             GH_Structure<GH_Curve> faceCurves = new GH_Structure<GH_Curve>();
@@ -355,12 +355,12 @@ namespace BoxFish.CreateBlock
                 Line extendedLine = new Line(line.From - line.UnitTangent * offsetAmount, line.To + line.UnitTangent * offsetAmount);
 
                 // Create the base curve as a PolylineCurve and convert it to a NurbsCurve
-                Curve rect = new PolylineCurve(new Point3d[] { extendedLine.From, extendedLine.To }).ToNurbsCurve();
+                Curve baseCurve = new PolylineCurve(new Point3d[] { extendedLine.From, extendedLine.To }).ToNurbsCurve();
 
                 // Joining a single curve returns it in an array, so [0] always exists for a valid
                 // input curve.
-                rect = Curve.JoinCurves(new[] { rect })[0];
-                blockBounaryWall.Append(new GH_Curve(rect), branchPath);
+                baseCurve = Curve.JoinCurves(new[] { baseCurve })[0];
+                blockBoundaryWall.Append(new GH_Curve(baseCurve), branchPath);
 
                 // Create two offset curves: one offset inward and one outward by half the voxel size
                 // Define a plane for the offset based on the branch path (using the first point as the plane origin)
@@ -371,34 +371,34 @@ namespace BoxFish.CreateBlock
                 Plane planeXY = new Plane(firstPoint, normalVector);
 
                 // Create the first side by moving 150 mm inward
-                Curve[] internal_curve1 = rect.Offset(planeXY, offsetAmount, errorPlanarity, CurveOffsetCornerStyle.Sharp);
+                Curve[] internalCurves = baseCurve.Offset(planeXY, offsetAmount, errorPlanarity, CurveOffsetCornerStyle.Sharp);
                 // The two offsets of ±150 lie 300 apart, giving a strip one voxel wide around the
                 // run line.
-                Curve[] external_curve1 = rect.Offset(planeXY, -offsetAmount, errorPlanarity, CurveOffsetCornerStyle.Sharp);
+                Curve[] externalCurves = baseCurve.Offset(planeXY, -offsetAmount, errorPlanarity, CurveOffsetCornerStyle.Sharp);
 
                 // Proceed only if offsets were successful
-                if (internal_curve1.Length > 0 && external_curve1.Length > 0)
+                if (internalCurves.Length > 0 && externalCurves.Length > 0)
                 {
-                    Curve jointhInternal = internal_curve1[0];
-                    Curve jointhExternal = external_curve1[0];
+                    Curve joinedInternal = internalCurves[0];
+                    Curve joinedExternal = externalCurves[0];
 
-                    if (internal_curve1.Length > 1)
+                    if (internalCurves.Length > 1)
                     {
-                        jointhInternal = Curve.JoinCurves(internal_curve1)[0];
+                        joinedInternal = Curve.JoinCurves(internalCurves)[0];
                     }
-                    if (external_curve1.Length > 1)
+                    if (externalCurves.Length > 1)
                     {
-                        jointhExternal = Curve.JoinCurves(external_curve1)[0];
+                        joinedExternal = Curve.JoinCurves(externalCurves)[0];
                     }
 
                     // Create lines to connect the ends of the two curves
-                    var segment0 = new Line(jointhInternal.PointAtStart, jointhExternal.PointAtStart);
-                    var segment1 = new Line(jointhInternal.PointAtEnd, jointhExternal.PointAtEnd);
+                    var segment0 = new Line(joinedInternal.PointAtStart, joinedExternal.PointAtStart);
+                    var segment1 = new Line(joinedInternal.PointAtEnd, joinedExternal.PointAtEnd);
 
                     // Combine the offset curves and connecting lines into a closed curve
                     Curve[] curvesFaceToBeJoined =
                         Curve.JoinCurves(new Curve[] {
-                    jointhInternal, jointhExternal, segment0.ToNurbsCurve(), segment1.ToNurbsCurve()
+                    joinedInternal, joinedExternal, segment0.ToNurbsCurve(), segment1.ToNurbsCurve()
                         });
 
                     if (curvesFaceToBeJoined != null && curvesFaceToBeJoined.Length > 0)
@@ -416,9 +416,9 @@ namespace BoxFish.CreateBlock
                                 // The sign of the extrusion height follows the loop orientation,
                                 // so the 300 deep solid (capped by the true argument) is meant to
                                 // come out on one consistent side whatever way the loop runs.
-                                var dir = (endCrv.ClosedCurveOrientation() == CurveOrientation.Clockwise) ?
+                                var extrusion = (endCrv.ClosedCurveOrientation() == CurveOrientation.Clockwise) ?
                                     Extrusion.Create(endCrv, voxelSize, true) : Extrusion.Create(endCrv, -voxelSize, true);
-                                var closedBrep = dir?.ToBrep();
+                                var closedBrep = extrusion?.ToBrep();
 
                                 if (closedBrep != null)
                                 {
