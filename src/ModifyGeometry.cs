@@ -54,7 +54,7 @@ namespace BoxFish
             double zStart = brepbbox.Min.Z;
             double zEnd = brepbbox.Max.Z;
 
-            List<Curve> cutPlanes = new List<Curve>();
+            List<Curve> contourCurves = new List<Curve>();
 
             // Slices every 300 model units from the lowest to the highest bounding-box Z. A slice
             // lands exactly on the top only when the height is a multiple of 300; for a height of
@@ -63,13 +63,13 @@ namespace BoxFish
             {
                 worldXY.OriginZ = z;
                 Curve[] zContour = Brep.CreateContourCurves(inputBrep, worldXY);
-                cutPlanes.AddRange(zContour);
+                contourCurves.AddRange(zContour);
             }
             
             //let's convert these curves into a planar polyline
             List<Polyline> cPolyline = new List<Polyline>();
 
-            foreach (Curve crv in cutPlanes)
+            foreach (Curve crv in contourCurves)
             {
                 // Only contours that are exactly polylines are kept. Curved contours fail
                 // TryGetPolyline and are dropped without any warning.
@@ -195,7 +195,7 @@ namespace BoxFish
                     Polyline projectedPolyline = new Polyline(polyline);
 
                     // Project the polyline onto the new plane
-                    projectedPolyline.Transform(@Transform.PlanarProjection(targetPlane));
+                    projectedPolyline.Transform(Transform.PlanarProjection(targetPlane));
 
                     Curve projectedPolyCurve = projectedPolyline.ToNurbsCurve();
 

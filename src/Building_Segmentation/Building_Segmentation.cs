@@ -93,8 +93,7 @@ namespace BoxFish.Building_Segmentation
             {
                 // Extract the polyline from the contour
                 var polyline = contour.ToPolyline(0, 0, 0, 0, 0, 0, 0, 0, true);
-                var currentPolylineLines = new Polyline();
-                if (polyline.TryGetPolyline(out currentPolylineLines))
+                if (polyline.TryGetPolyline(out var currentPolylineLines))
                     for (var i = 0; i < currentPolylineLines.SegmentCount; i++)
                     {
                         // Extract a single line segment from the polyline
@@ -135,8 +134,7 @@ namespace BoxFish.Building_Segmentation
             var selectedFaces = new List<Surface>();
             foreach (var face in brepGeometry.Faces)
             {
-                var newFace = face;
-                var normal = newFace.NormalAt(newFace.Domain(0).Mid, newFace.Domain(1).Mid);
+                var normal = face.NormalAt(face.Domain(0).Mid, face.Domain(1).Mid);
                 faceNormals.Add(normal);
                 // Only faces whose normal at the domain midpoint is vertical, up or down, within
                 // rounding, pass this check.
