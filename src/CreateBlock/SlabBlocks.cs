@@ -107,7 +107,7 @@ namespace BoxFish.CreateBlock
                     if (curves != null && curves.Count > 0 && pts != null && pts.Count > 0)
                     {
                         // Cast the geometry of the GH_Curve to PolylineCurve if possible
-                        if (((GH_Goo<Curve>)curves[0]).Value is PolylineCurve polylineCurve)
+                        if (curves[0].Value is PolylineCurve polylineCurve)
                         {
                             PolylineCurve curve;
                             Polyline newpolyline = polylineCurve.ToPolyline(); // Convert to Polyline
@@ -189,7 +189,7 @@ namespace BoxFish.CreateBlock
                                 vectors[j] = pt;   // Update the point in the list if needed
                             }
 
-                            //final stage : adding the vectors tp the GHPoints and AppendRanges to the structure.
+                            //adding the vectors tp the GHPoints and AppendRanges to the structure.
                             var ghPts = vectors.Select(p => new GH_Point(p)).ToList();
                             allPts.AppendRange(ghPts, path);
                             axisTree.Append(new GH_Vector(direction), path);
@@ -252,7 +252,7 @@ namespace BoxFish.CreateBlock
             // Orthobreps holds the slab blocks, one branch per chunk path.
             GH_Structure<GH_Brep> Orthobreps = new GH_Structure<GH_Brep>();
             GH_Structure<GH_Brep> Breps1 = new GH_Structure<GH_Brep>();
-            Brep breps = new Brep();
+            Brep cutter = new Brep();
 
             GH_Structure<GH_Brep> breps2 = new GH_Structure<GH_Brep>();
             GH_Structure<GH_Curve> newCurves = new GH_Structure<GH_Curve>();
@@ -373,26 +373,26 @@ namespace BoxFish.CreateBlock
                                     {
                                         newCurves2.Append(new GH_Curve(joinedCurve), path);
                                         newCurvesAxis.Append(new GH_Curve(joinedCurve), path);
-                                        Extrusion hh;
+                                        Extrusion extrusion;
                                         // The extrusion sign depends on the winding, so that after
                                         // the +dist shift below, blocks from either winding end up
                                         // in the same vertical position.
                                         if (joinedCurve.ClosedCurveOrientation() == CurveOrientation.Clockwise)
                                         {
-                                            hh = Extrusion.Create(joinedCurve, heightBrep, true);
+                                            extrusion = Extrusion.Create(joinedCurve, heightBrep, true);
                                         }
                                         else
                                         {
-                                            hh = Extrusion.Create(joinedCurve, -heightBrep, true);
+                                            extrusion = Extrusion.Create(joinedCurve, -heightBrep, true);
                                         }
-                                        Brep c = hh?.ToBrep();
-                                        if (c != null)
+                                        Brep block = extrusion?.ToBrep();
+                                        if (block != null)
                                         {
                                             // This shift by half the height moves the block up
                                             // from where the extrusion leaves it.
                                             var transform = Transform.Translation(0, 0, dist);
-                                            c.Transform(transform);  // Transform the cloned Brep
-                                            Orthobreps.Append(new GH_Brep(c), path);
+                                            block.Transform(transform);  // Transform the cloned Brep
+                                            Orthobreps.Append(new GH_Brep(block), path);
                                         }
                                     }
                                 }
@@ -518,21 +518,21 @@ namespace BoxFish.CreateBlock
                                     {
                                         newCurves2.Append(new GH_Curve(joinedCurve), path);
                                         newCurvesAxis.Append(new GH_Curve(joinedCurve), path);
-                                        Extrusion hh;
+                                        Extrusion extrusion;
                                         if (joinedCurve.ClosedCurveOrientation() == CurveOrientation.Clockwise)
                                         {
-                                            hh = Extrusion.Create(joinedCurve, heightBrep, true);
+                                            extrusion = Extrusion.Create(joinedCurve, heightBrep, true);
                                         }
                                         else
                                         {
-                                            hh = Extrusion.Create(joinedCurve, -heightBrep, true);
+                                            extrusion = Extrusion.Create(joinedCurve, -heightBrep, true);
                                         }
-                                        Brep c = hh?.ToBrep();
-                                        if (c != null)
+                                        Brep block = extrusion?.ToBrep();
+                                        if (block != null)
                                         {
                                             var transform = Transform.Translation(0, 0, dist);
-                                            c.Transform(transform);  // Transform the cloned Brep
-                                            Orthobreps.Append(new GH_Brep(c), path);
+                                            block.Transform(transform);  // Transform the cloned Brep
+                                            Orthobreps.Append(new GH_Brep(block), path);
                                         }
                                     }
                                 }
@@ -597,23 +597,23 @@ namespace BoxFish.CreateBlock
                                     {
                                         newCurvesFinal2.Append(new GH_Curve(joinedCurve), path);
                                         newCurvesFinalAxis.Append(new GH_Curve(joinedCurve), path);
-                                        Extrusion hh;
+                                        Extrusion extrusion;
                                         if (joinedCurve.ClosedCurveOrientation() == CurveOrientation.Clockwise)
                                         {
-                                            hh = Extrusion.Create(joinedCurve, heightBrep, true);
+                                            extrusion = Extrusion.Create(joinedCurve, heightBrep, true);
                                         }
                                         else
                                         {
-                                            hh = Extrusion.Create(joinedCurve, -heightBrep, true);
+                                            extrusion = Extrusion.Create(joinedCurve, -heightBrep, true);
                                         }
-                                        Brep c = hh?.ToBrep();
-                                        if (c != null)
+                                        Brep block = extrusion?.ToBrep();
+                                        if (block != null)
                                         {
                                             var transform = Transform.Translation(0, 0, dist);
-                                            c.Transform(transform);  // Transform the cloned Brep
+                                            block.Transform(transform);  // Transform the cloned Brep
                                             // Edge blocks are kept apart in Breps1 because only
                                             // these are trimmed against the outline.
-                                            Breps1.Append(new GH_Brep(c), path);
+                                            Breps1.Append(new GH_Brep(block), path);
                                         }
                                     }
                                 }
@@ -719,12 +719,12 @@ namespace BoxFish.CreateBlock
 
                             // Create a Brep
                             double largeNumber = 1000;
-                            breps = Extrusion.Create(curveValue, largeNumber, false)?.ToBrep(); //? -- if the above calculation is null.
-                            if (breps != null)
+                            cutter = Extrusion.Create(curveValue, largeNumber, false)?.ToBrep(); //? -- if the above calculation is null.
+                            if (cutter != null)
                             {
                                 // Capping closes the extrusion ends so the boolean split has a
                                 // closed cutter.
-                                breps = breps.CapPlanarHoles(0.001);
+                                cutter = cutter.CapPlanarHoles(0.001);
                             }
 
                             // Split original Brep using the new Brep
@@ -732,7 +732,7 @@ namespace BoxFish.CreateBlock
                             {
                                 // If the split finds no intersection it returns an empty array,
                                 // and that block adds nothing to breps2.
-                                var splitBreps = Brep.CreateBooleanSplit(brepList[b], breps, 0.001);
+                                var splitBreps = Brep.CreateBooleanSplit(brepList[b], cutter, 0.001);
 
                                 if (splitBreps.Length != 0)
                                 {
@@ -761,10 +761,10 @@ namespace BoxFish.CreateBlock
                     {
                         for (int j = 0; j < brepBranch.Count; j++)
                         {
-                            var newHome = brepBranch[j];
+                            var keptPiece = brepBranch[j];
 
 
-                            breps4.Append(newHome, path);
+                            breps4.Append(keptPiece, path);
                         }
                     }
 
