@@ -41,7 +41,7 @@ namespace BoxFish.Visualisation
 
             GH_Structure<GH_Curve> curveStructure = new GH_Structure<GH_Curve>();
             GH_Structure<GH_Brep> groovedBrepsMiddle = new GH_Structure<GH_Brep>();
-            GH_Structure<GH_Brep> sortedbreps2 = new GH_Structure<GH_Brep>();
+            GH_Structure<GH_Brep> groovedBreps = new GH_Structure<GH_Brep>();
 
 
             var allBranches = blocks.Branches.Concat(cornerBlocks.Branches).ToList(); // wall blocks, then corner blocks
@@ -58,7 +58,7 @@ namespace BoxFish.Visualisation
                     {
                         //patches
                         BrepFace realface = realbrep.Faces[j];
-                        GH_Structure<GH_Curve> sortedbreps = new GH_Structure<GH_Curve>();
+                        GH_Structure<GH_Curve> edgeCurves = new GH_Structure<GH_Curve>();
                         Vector3d normalAtPoint = realface.NormalAt(0.5, 0.5);
                         Point3d centerOfFace;
                         BoundingBox boundingBox = realface.GetBoundingBox(false);
@@ -79,28 +79,28 @@ namespace BoxFish.Visualisation
                                     {           
                                         // What is stored is a copy of the edge itself, so every
                                         // later step works on that edge alone.
-                                        GH_Curve edgebrep = new GH_Curve(edge.DuplicateCurve());
+                                        GH_Curve edgeCurve = new GH_Curve(edge.DuplicateCurve());
                                         // Entries are keyed by branch, block, face and loop index,
                                         // so qualifying edges from the same loop collect under one
                                         // path.
-                                        sortedbreps.Append(edgebrep, new GH_Path(i, block.IndexOf(brep), j, k)); // conserves the order of the block                     
+                                        edgeCurves.Append(edgeCurve, new GH_Path(i, block.IndexOf(brep), j, k)); // conserves the order of the block                     
                                     }
                                 }
                             }
                         }
 
-                        foreach (GH_Path path in sortedbreps.Paths)
+                        foreach (GH_Path path in edgeCurves.Paths)
                         {
-                            List<GH_Curve> breps = sortedbreps.get_DataList(path);
-                            if (breps.Count > 0)
+                            List<GH_Curve> topCandidates = edgeCurves.get_DataList(path);
+                            if (topCandidates.Count > 0)
                             {
                                 // maxZ is the highest edge midpoint Z over the path.
-                                double maxZ = breps.Max(edge => edge.Value
+                                double maxZ = topCandidates.Max(edge => edge.Value
                                       .PointAtNormalizedLength(0.5).Z);
 
                                 // Exact equality with maxZ keeps only the edges that reach the top
                                 // value.
-                                foreach (GH_Curve edge in breps.Where(edge => edge.Value.PointAtNormalizedLength(0.5).Z == maxZ))
+                                foreach (GH_Curve edge in topCandidates.Where(edge => edge.Value.PointAtNormalizedLength(0.5).Z == maxZ))
                                 {
                                    
                                     if (edge.Value != null)
@@ -137,31 +137,31 @@ namespace BoxFish.Visualisation
                                             // CreateFromCornerPoints can return null, for example
                                             // when the points are degenerate; both later branches
                                             // check for that.
-                                            Brep bbb = Brep.CreateFromCornerPoints(pline[0], pline[1], pline[2], pline[3], Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
-                                            Brep bb = bbb?.DuplicateBrep();
+                                            Brep upperStrip = Brep.CreateFromCornerPoints(pline[0], pline[1], pline[2], pline[3], Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                                            Brep lowerStrip = upperStrip?.DuplicateBrep();
                                             // The second strip is the first moved down another 120
                                             // units, so it spans Z 2760 to 2820 in the example
                                             // above.
-                                            bb?.Translate(Vector3d.ZAxis * -120);
+                                            lowerStrip?.Translate(Vector3d.ZAxis * -120);
 
 
-                                            if (bbb is not null)
+                                            if (upperStrip is not null)
                                             {
                                                 // The extrusion path is 30 units along the face
                                                 // normal from the face's bounding-box centre, so
                                                 // grooves stand 30 units out from the face.
                                                 LineCurve line = new LineCurve(centerOfFace, centerOfFace + normalAtPoint * 30);
-                                                bbb = bbb.Faces[0].CreateExtrusion(line, true);
-                                                groovedBrepsMiddle.Append(new GH_Brep(bbb), path);
+                                                upperStrip = upperStrip.Faces[0].CreateExtrusion(line, true);
+                                                groovedBrepsMiddle.Append(new GH_Brep(upperStrip), path);
                                             }
 
 
-                                            if (bb is not null)
+                                            if (lowerStrip is not null)
                                             {
                                                 LineCurve line = new LineCurve(centerOfFace, centerOfFace + normalAtPoint * 30);
-                                                bb = bb.Faces[0].CreateExtrusion(line, true);
+                                                lowerStrip = lowerStrip.Faces[0].CreateExtrusion(line, true);
 
-                                                groovedBrepsMiddle.Append(new GH_Brep(bb), path);
+                                                groovedBrepsMiddle.Append(new GH_Brep(lowerStrip), path);
                                             }
                                         }
                                     }
@@ -173,7 +173,7 @@ namespace BoxFish.Visualisation
                     foreach (GH_Path path in groovedBrepsMiddle.Paths)
                     {
                         List<GH_Brep> breps = groovedBrepsMiddle.get_DataList(path); // get EVERY brep
-                        sortedbreps2.AppendRange(breps, path);
+                        groovedBreps.AppendRange(breps, path);
                     }
                     groovedBrepsMiddle.Clear();
 
@@ -185,7 +185,7 @@ namespace BoxFish.Visualisation
 
             // Output paths are {branch; block; face; loop}, wall blocks' branches first, then
             // corner blocks'.
-            DA.SetDataTree(0, sortedbreps2);
+            DA.SetDataTree(0, groovedBreps);
         }
 
         protected override System.Drawing.Bitmap Icon
