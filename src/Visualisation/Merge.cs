@@ -136,7 +136,7 @@ namespace BoxFish.Visualisation
                         // Set to true when the volume is already within tolerance of one stored
                         // for this tree. Only parts left false are kept for this tree's catalogue
                         // branch.
-                        Boolean currentbrepUnique = false;
+                        Boolean currentBrepMatched = false;
 
                         // Check the stored volume
                         foreach (double storedVolumes in currentIterationDistinctVolumes)
@@ -147,13 +147,13 @@ namespace BoxFish.Visualisation
                             if (Math.Abs(currentVolume - storedVolumes) <= tolerance)
                             {
 
-                                currentbrepUnique = true;
+                                currentBrepMatched = true;
                                 break;
                             }
 
                         }
 
-                        if (!currentbrepUnique)
+                        if (!currentBrepMatched)
                         {
 
                             // If the Breps are unique then storing the stats
@@ -369,7 +369,7 @@ namespace BoxFish.Visualisation
 
             // Block Count function
             var blockCountDict = new Dictionary<int, string>();
-            var print = 0;
+            var catalogueIndex = 0;
 
             foreach (var catalogueBrep in partCatalogue)
             {
@@ -394,14 +394,14 @@ namespace BoxFish.Visualisation
                 // Get the information About the blocks
                 // The count is read under the volume key of the part that the copy was made from,
                 // at the same index.
-                var blockCount = distinctVolumes[volumesList[print]];
+                var blockCount = distinctVolumes[volumesList[catalogueIndex]];
 
                 var blocklengthinfo = "Length of Element is ";
                 var blockcountinfo = "Total Number of Elements is ";
 
-                blockCountDict.Add(print, blocklengthinfo + blockLength.ToString() + ", " + blockcountinfo + blockCount.ToString());
+                blockCountDict.Add(catalogueIndex, blocklengthinfo + blockLength.ToString() + ", " + blockcountinfo + blockCount.ToString());
 
-                print = print + 1;
+                catalogueIndex = catalogueIndex + 1;
             }
 
             // Collect the input branches matching each unique part into one branch per part
@@ -431,7 +431,7 @@ namespace BoxFish.Visualisation
                         {
                             // Wraps each matched brep in a new GH_Brep before adding it to the
                             // branch {uniqueIndex}.
-                            var matchedBreps = branch.Select(b => b.Value).ToList().Select(b => new GH_Brep(b)).ToList();
+                            var matchedBreps = branch.Select(b => new GH_Brep(b.Value)).ToList();
                             matchedBlocksTree.AppendRange(matchedBreps, uniquePath);
                         }
                     }
@@ -477,7 +477,7 @@ namespace BoxFish.Visualisation
 
             ///Generate the colours
             ///
-            var colors11 = new Color[]
+            var colors = new Color[]
             {
 
                 Color.FromArgb(230, 230, 250), // Lavender
@@ -499,23 +499,23 @@ namespace BoxFish.Visualisation
             };
 
             // One colour per branch, with paths {0} to {14}.
-            for (int i = 0; i < colors11.Length; i++)
+            for (int i = 0; i < colors.Length; i++)
             {
 
-                GH_Path temppath = new GH_Path(i);
-                colorTree.Append(new GH_Colour(colors11[i]), temppath);
+                GH_Path colorPath = new GH_Path(i);
+                colorTree.Append(new GH_Colour(colors[i]), colorPath);
             }
 
 
             // Maximum number of colour branches
-            int minPathLevels = 15;
+            int maxColorBranches = 15;
             // First limit
-            int num1 = Math.Min(mergedPartBlocks.Branches.Count, minPathLevels);
+            int colorBranchCount = Math.Min(mergedPartBlocks.Branches.Count, maxColorBranches);
 
             //If the tree has less branch than the minimum path levels, then on "Preview" will be no output
             var transformedColorTree = new GH_Structure<GH_Colour>();
 
-            for (int i = 0; i < num1; i++)
+            for (int i = 0; i < colorBranchCount; i++)
             {
                 // GH_Path for current iteration
                 GH_Path currentPath = mergedPartBlocks.Paths[i];
@@ -523,10 +523,10 @@ namespace BoxFish.Visualisation
                 GH_Path corresponingColorPath = colorTree.Paths[i];
 
                 // Retrieving the Colors from the Color Tree
-                var color22 = colorTree.get_Branch(corresponingColorPath).OfType<GH_Colour>().Select(c => c.Value).ToList();
+                var branchColors = colorTree.get_Branch(corresponingColorPath).OfType<GH_Colour>().Select(c => c.Value).ToList();
 
                 // Transforming the converted lists to GH_Colour instances
-                transformedColorTree.AppendRange(color22.Select(c => new GH_Colour(c)), currentPath);
+                transformedColorTree.AppendRange(branchColors.Select(c => new GH_Colour(c)), currentPath);
 
             }
 
