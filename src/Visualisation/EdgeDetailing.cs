@@ -86,7 +86,7 @@ namespace BoxFish.Visualisation
 
                         List<int> selEdges = new List<int>();
                         List<double> distanceVar = new List<double>();
-                        List<double> angleVar = new List<double>();
+                        List<double> endDistanceVar = new List<double>();
 
                         for (int j = 0; j < brep.Edges.Count; j++)
                         {
@@ -96,12 +96,12 @@ namespace BoxFish.Visualisation
                                 distanceVar.Add(blendRadius);
                                 // The radius is used for both distance lists, so the blend is
                                 // symmetric on both faces.
-                                angleVar.Add(blendRadius);
+                                endDistanceVar.Add(blendRadius);
 
                             }
                         }
 
-                        var outVar = Brep.CreateFilletEdges(brep, selEdges, distanceVar, angleVar, BlendType.Chamfer, RailType.RollingBall, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                        var outVar = Brep.CreateFilletEdges(brep, selEdges, distanceVar, endDistanceVar, BlendType.Chamfer, RailType.RollingBall, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
 
                         if (outVar != null && outVar.Length > 0)
                         {
@@ -130,7 +130,7 @@ namespace BoxFish.Visualisation
 
                         List<int> selEdges = new List<int>();
                         List<double> distanceVar = new List<double>();
-                        List<double> angleVar = new List<double>();
+                        List<double> endDistanceVar = new List<double>();
 
                         for (int j = 0; j < brep.Edges.Count; j++)
                         {
@@ -138,13 +138,13 @@ namespace BoxFish.Visualisation
                             {
                                 selEdges.Add(j);
                                 distanceVar.Add(blendRadius);
-                                angleVar.Add(blendRadius);
+                                endDistanceVar.Add(blendRadius);
 
                             }
 
                         }
 
-                        var outVar = Brep.CreateFilletEdges(brep, selEdges, distanceVar, angleVar, BlendType.Chamfer, RailType.RollingBall, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                        var outVar = Brep.CreateFilletEdges(brep, selEdges, distanceVar, endDistanceVar, BlendType.Chamfer, RailType.RollingBall, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
 
                         if (outVar != null && outVar.Length > 0)
                         {
@@ -182,7 +182,7 @@ namespace BoxFish.Visualisation
 
                         List<int> selEdges = new List<int>();
                         List<double> distanceVar = new List<double>();
-                        List<double> angleVar = new List<double>();
+                        List<double> endDistanceVar = new List<double>();
 
                         for (int j = 0; j < brep.Edges.Count; j++)
                         {
@@ -190,13 +190,13 @@ namespace BoxFish.Visualisation
                             {
                                 selEdges.Add(j);
                                 distanceVar.Add(blendRadius);
-                                angleVar.Add(blendRadius);
+                                endDistanceVar.Add(blendRadius);
 
                             }
 
                         }
 
-                        var outVar = Brep.CreateFilletEdges(brep, selEdges, distanceVar, angleVar, BlendType.Fillet, RailType.RollingBall, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                        var outVar = Brep.CreateFilletEdges(brep, selEdges, distanceVar, endDistanceVar, BlendType.Fillet, RailType.RollingBall, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
 
                         if (outVar != null && outVar.Length > 0)
                         {
@@ -220,7 +220,7 @@ namespace BoxFish.Visualisation
 
                         List<int> selEdges = new List<int>();
                         List<double> distanceVar = new List<double>();
-                        List<double> angleVar = new List<double>();
+                        List<double> endDistanceVar = new List<double>();
 
                         for (int j = 0; j < brep.Edges.Count; j++)
                         {
@@ -228,13 +228,13 @@ namespace BoxFish.Visualisation
                             {
                                 selEdges.Add(j);
                                 distanceVar.Add(blendRadius);
-                                angleVar.Add(blendRadius);
+                                endDistanceVar.Add(blendRadius);
 
                             }
 
                         }
 
-                        var outVar = Brep.CreateFilletEdges(brep, selEdges, distanceVar, angleVar, BlendType.Fillet, RailType.RollingBall, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                        var outVar = Brep.CreateFilletEdges(brep, selEdges, distanceVar, endDistanceVar, BlendType.Fillet, RailType.RollingBall, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
 
                         if (outVar != null && outVar.Length > 0)
                         {
