@@ -251,7 +251,7 @@ namespace BoxFish.CreateBlock
 
             // Orthobreps holds the slab blocks, one branch per chunk path.
             GH_Structure<GH_Brep> Orthobreps = new GH_Structure<GH_Brep>();
-            GH_Structure<GH_Brep> Breps1 = new GH_Structure<GH_Brep>();
+            GH_Structure<GH_Brep> edgeBlocks = new GH_Structure<GH_Brep>();
             Brep cutter = new Brep();
 
             GH_Structure<GH_Brep> breps2 = new GH_Structure<GH_Brep>();
@@ -611,9 +611,9 @@ namespace BoxFish.CreateBlock
                                         {
                                             var transform = Transform.Translation(0, 0, dist);
                                             block.Transform(transform);  // Transform the cloned Brep
-                                            // Edge blocks are kept apart in Breps1 because only
+                                            // Edge blocks are kept apart in edgeBlocks because only
                                             // these are trimmed against the outline.
-                                            Breps1.Append(new GH_Brep(block), path);
+                                            edgeBlocks.Append(new GH_Brep(block), path);
                                         }
                                     }
                                 }
@@ -625,10 +625,10 @@ namespace BoxFish.CreateBlock
 
                 // Trimming is done per height layer, so the edge blocks are regrouped by height
                 // first.
-                var breps2Flattened = Breps1.FlattenData();
+                var edgeBlocksFlattened = edgeBlocks.FlattenData();
                 var layerDictionary = new Dictionary<double, List<GH_Brep>>();
 
-                foreach (var ghBrep in breps2Flattened)
+                foreach (var ghBrep in edgeBlocksFlattened)
                 {
                     var boundingBox = ghBrep.Value.GetBoundingBox(true);
                     var center = boundingBox.Center;
