@@ -105,64 +105,62 @@ namespace BoxFish.Visualisation
                                    
                                     if (edge.Value != null)
                                     {
-                                        foreach (Curve e in new[] { edge.Value })
+                                        Curve e = edge.Value;
+                                        Curve offset1 = e.DuplicateCurve();
+                                        // The two copies sit 60 and 120 units below the edge,
+                                        // so each strip is 60 units tall; for an edge at Z
+                                        // 3000 they lie at 2940 and 2880.
+                                        offset1.Translate(Vector3d.ZAxis * -60);
+
+                                        Curve offset2 = e.DuplicateCurve();
+                                        offset2.Translate(Vector3d.ZAxis * -120);
+
+
+                                        curveStructure.Append(new GH_Curve(offset1), path); // can also get the two original curves 
+                                        curveStructure.Append(new GH_Curve(offset2), path); // can also get the two original curves 
+
+                                        Point3d a = offset1.PointAtStart;
+                                        Point3d b = offset1.PointAtEnd;
+                                        Point3d c = offset2.PointAtStart;
+                                        Point3d d = offset2.PointAtEnd;
+
+                                        // Corners go a, b, d, c so the outline runs along one
+                                        // offset and back along the other instead of crossing
+                                        // itself.
+                                        Polyline pline = new Polyline();
+                                        pline.Add(a);
+                                        pline.Add(b);
+                                        pline.Add(d);
+                                        pline.Add(c);
+
+                                        // CreateFromCornerPoints can return null, for example
+                                        // when the points are degenerate; both later branches
+                                        // check for that.
+                                        Brep upperStrip = Brep.CreateFromCornerPoints(pline[0], pline[1], pline[2], pline[3], Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                                        Brep lowerStrip = upperStrip?.DuplicateBrep();
+                                        // The second strip is the first moved down another 120
+                                        // units, so it spans Z 2760 to 2820 in the example
+                                        // above.
+                                        lowerStrip?.Translate(Vector3d.ZAxis * -120);
+
+
+                                        if (upperStrip is not null)
                                         {
-                                            Curve offset1 = e.DuplicateCurve();
-                                            // The two copies sit 60 and 120 units below the edge,
-                                            // so each strip is 60 units tall; for an edge at Z
-                                            // 3000 they lie at 2940 and 2880.
-                                            offset1.Translate(Vector3d.ZAxis * -60);
-
-                                            Curve offset2 = e.DuplicateCurve();
-                                            offset2.Translate(Vector3d.ZAxis * -120);
-
-
-                                            curveStructure.Append(new GH_Curve(offset1), path); // can also get the two original curves 
-                                            curveStructure.Append(new GH_Curve(offset2), path); // can also get the two original curves 
-
-                                            Point3d a = offset1.PointAtStart;
-                                            Point3d b = offset1.PointAtEnd;
-                                            Point3d c = offset2.PointAtStart;
-                                            Point3d d = offset2.PointAtEnd;
-
-                                            // Corners go a, b, d, c so the outline runs along one
-                                            // offset and back along the other instead of crossing
-                                            // itself.
-                                            Polyline pline = new Polyline();
-                                            pline.Add(a);
-                                            pline.Add(b);
-                                            pline.Add(d);
-                                            pline.Add(c);
-
-                                            // CreateFromCornerPoints can return null, for example
-                                            // when the points are degenerate; both later branches
-                                            // check for that.
-                                            Brep upperStrip = Brep.CreateFromCornerPoints(pline[0], pline[1], pline[2], pline[3], Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
-                                            Brep lowerStrip = upperStrip?.DuplicateBrep();
-                                            // The second strip is the first moved down another 120
-                                            // units, so it spans Z 2760 to 2820 in the example
-                                            // above.
-                                            lowerStrip?.Translate(Vector3d.ZAxis * -120);
+                                            // The extrusion path is 30 units along the face
+                                            // normal from the face's bounding-box centre, so
+                                            // grooves stand 30 units out from the face.
+                                            LineCurve line = new LineCurve(centerOfFace, centerOfFace + normalAtPoint * 30);
+                                            upperStrip = upperStrip.Faces[0].CreateExtrusion(line, true);
+                                            groovedBrepsMiddle.Append(new GH_Brep(upperStrip), path);
+                                        }
 
 
-                                            if (upperStrip is not null)
-                                            {
-                                                // The extrusion path is 30 units along the face
-                                                // normal from the face's bounding-box centre, so
-                                                // grooves stand 30 units out from the face.
-                                                LineCurve line = new LineCurve(centerOfFace, centerOfFace + normalAtPoint * 30);
-                                                upperStrip = upperStrip.Faces[0].CreateExtrusion(line, true);
-                                                groovedBrepsMiddle.Append(new GH_Brep(upperStrip), path);
-                                            }
+                                        if (lowerStrip is not null)
+                                        {
+                                            LineCurve line = new LineCurve(centerOfFace, centerOfFace + normalAtPoint * 30);
+                                            lowerStrip = lowerStrip.Faces[0].CreateExtrusion(line, true);
 
-
-                                            if (lowerStrip is not null)
-                                            {
-                                                LineCurve line = new LineCurve(centerOfFace, centerOfFace + normalAtPoint * 30);
-                                                lowerStrip = lowerStrip.Faces[0].CreateExtrusion(line, true);
-
-                                                groovedBrepsMiddle.Append(new GH_Brep(lowerStrip), path);
-                                            }
+                                            groovedBrepsMiddle.Append(new GH_Brep(lowerStrip), path);
                                         }
                                     }
                                 }
