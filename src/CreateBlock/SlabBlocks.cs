@@ -882,15 +882,11 @@ namespace BoxFish.CreateBlock
                 {
                     var orthoPath = breps5.Paths[i];
                     int branchIndex = orthoPath.Indices[0];
-                    var orthobranch = breps5.get_Branch(orthoPath).Cast<GH_Brep>().ToList();
                     // Group i of breps5 is paired with branch i of breps6 by position. Both were
                     // numbered from the lowest height up.
                     var brepBranch = breps6.Branches[branchIndex].Cast<GH_Brep>().ToList();
 
-                    var mergedBranch = new List<GH_Brep>();
-                    mergedBranch.AddRange(brepBranch);
-
-                    mergedTree.AppendRange(mergedBranch, orthoPath);
+                    mergedTree.AppendRange(brepBranch, orthoPath);
                 }
                 // In the non-orthogonal case, output 1 becomes these per-height groups instead of
                 // the per-chunk tree.
